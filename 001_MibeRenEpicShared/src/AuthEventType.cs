@@ -32,5 +32,27 @@ namespace MibeRen.Epic.Shared
         SystemLockedByInactivity = 172,
         SystemLockedByHotKey = 189,
         EPICSSO = 229,  // Epic IdP-Initiated SSO
+        EpicWorkstationLogin = 230,
+    }
+
+    /// <summary>
+    /// Carried as a number in transactions: 1 for success, 0 for failure.
+    /// </summary>
+    [Serializable]
+    public enum AuthEventStatus
+    {
+        Failure = 0,
+        Success = 1
+    }
+
+    /// <summary>
+    /// The server's response_code values; 1 is the only success.
+    /// </summary>
+    public static class VerifyAuthenticateStatusResponse
+    {
+        public enum ResponseCode
+        {
+            Success = 1
+        }
     }
 }

@@ -13,7 +13,26 @@ namespace MibeRen.Epic.Shared
         Unlocked,
         Secured,
         LoggedOff,
-        LoggedOn
+        LoggedOn,
+        UnlockedWithDSUser,
+        LockProgress,
+        UNAUTHORIZED,
+
+        // The same states under the names the agent, the Citrix client and the controllers use.
+        Initializing = Unknown,
+        Unlock = Unlocked,
+        Ready = Unlocked,
+        ACTIVE = Unlocked,
+        WorkStationUnlockedV1 = Unlocked,
+        eWorkstationUnlocked = Unlocked,
+        Elevated = UnlockedWithDSUser,
+        WorkStationUnlockedV2 = UnlockedWithDSUser,
+        eCmdUnlocked = UnlockedWithDSUser,
+        LockScreen = Locked,
+        WorkStationLocked = Locked,
+        WORKSTATION_LOCKED = Locked,
+        SECURED = Secured,
+        SessionEnded = LoggedOff
     }
 
     /// <summary>
@@ -24,7 +43,13 @@ namespace MibeRen.Epic.Shared
     {
         Logoff = 1,  // User explicitly requested to log off
         Secure = 2,  // User explicitly requested to secure
-        None = 3     // User did not explicitly request to log off or secure his/her desktop
+        None = 3,    // User did not explicitly request to log off or secure his/her desktop
+        DoNothing = 4, // User explicitly asked that session changes be ignored
+
+        LogOut = Logoff,
+        LOCK = Secure,
+        eLockAction = Secure,
+        DEFAULT = None
     }
 
     /// <summary>
