@@ -1,5 +1,5 @@
 using MibeRen.Epic.Shared;
-using MibeRen.Epic.Shared.DataModels;
+using static MibeRen.Epic.Shared.DataModels;
 using Microsoft.IdentityModel.Tokens;
 using NLog;
 using System.Collections.Generic;

@@ -3,7 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using MibeRen.Epic.Shared.DataModels;
+using static MibeRen.Epic.Shared.DataModels;
 using NLog;
 
 namespace DrareDor.Config

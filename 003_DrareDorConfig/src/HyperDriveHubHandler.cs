@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using MibeRen.Epic.Shared;
-using MibeRen.Epic.Shared.DataModels;
+using static MibeRen.Epic.Shared.DataModels;
 using Newtonsoft.Json;
 
 namespace DrareDor.Config

@@ -1,5 +1,5 @@
 using MibeRen.Epic.Shared;
-using MibeRen.Epic.Shared.DataModels;
+using static MibeRen.Epic.Shared.DataModels;
 using Newtonsoft.Json;
 using System;
 using System.Diagnostics;
@@ -49,8 +49,8 @@ namespace DrareDor.Config
                 // endpoints come from the URL it reports.
                 if (hyperDriveHelper.LaunchApp(configModel.OrganizationId!, configModel.Environment!, configModel.LogDir!))
                 {
-                    var exitCode = hyperDriveHelper.GetExitCode();
                     var url = hyperDriveHelper.GetSubspaceUrl();
+                    hyperDriveHelper.GetExitCode();
                     //Get static client configuration
                     var staticHandler = new StaticClientHandler(url, configModel, default!);
                     var accessToken = staticHandler.GetAccessToken();

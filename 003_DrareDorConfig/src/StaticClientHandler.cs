@@ -1,4 +1,4 @@
-using MibeRen.Epic.Shared.DataModels;
+using static MibeRen.Epic.Shared.DataModels;
 using MibeRen.Epic.Shared;
 using NLog;
 using System.Threading.Tasks;

@@ -14,6 +14,7 @@ namespace System.Runtime.CompilerServices
     internal sealed partial class RefSafetyRulesAttribute : Attribute
     {
         public RefSafetyRulesAttribute(int version) => Version = version;
+        public readonly int Version;
     }
 }
 #endif
