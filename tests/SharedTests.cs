@@ -9,20 +9,11 @@ namespace Security.Tests
 {
     public class SettingsTests : IDisposable
     {
-        readonly string _dir = Path.Combine(Path.GetTempPath(), "sec-" + Guid.NewGuid().ToString("N"));
-        readonly string _old = Environment.GetEnvironmentVariable("ALLUSERSPROFILE");
+        readonly TestEnvironment _env = new TestEnvironment();
 
-        public SettingsTests()
-        {
-            Environment.SetEnvironmentVariable("ALLUSERSPROFILE", _dir);
-        }
+        public void Dispose() => _env.Dispose();
 
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("ALLUSERSPROFILE", _old);
-        }
-
-        string SettingsFile => Path.Combine(_dir, "MibeRen.Script", "settings.json");
+        string SettingsFile => _env.SettingsFile;
 
         [Fact]
         public void SaveThenLoadKeepsTheWireNames()

@@ -9,7 +9,7 @@ namespace DrareDor
         private static readonly Logger _logger = LogManager.GetLogger("axscrpt-lclrfdprxy");
         private System.Threading.Mutex _mutex = null; 
 
-        public (bool success, string text) GetRfidData()
+        public (bool isSuccess, string rfidCode) GetRfidData()
         {
             try
             {  

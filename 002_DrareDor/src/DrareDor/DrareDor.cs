@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using System.Diagnostics;
 using MibeRen.Epic.Shared;
 using static MibeRen.Epic.Shared.DataModels;
+using ApiRequest = MibeRen.Epic.Shared.ApiRequest;
 using NLog;
 using DrareDor.SubSpace;
 using DrareDor.LogonContext;

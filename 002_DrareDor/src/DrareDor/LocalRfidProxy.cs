@@ -11,7 +11,7 @@ namespace DrareDor
         public LocalRfidProxy(MiberenApi api) => _api = api;
 		
 
-        public (bool success, string data) GetRfidData()
+        public (bool isSuccess, string rfidCode) GetRfidData()
         {
             bool success = false;
             string data = string.Empty;

@@ -1,6 +1,5 @@
 using Miberen.API;
 using Miberen.SDK;
-using DrareDor.Config;
 using DrareDor.Extensions;
 using DrareDor.Properties;
 using DrareDor.Views;
@@ -405,6 +404,57 @@ namespace DrareDor
             }
         }
 
+        /// <summary>
+        /// Captures a fingerprint through the agent or the SDK proxy and verifies it with the
+        /// server. A mismatch is retried up to the configured count; a missing reader or an empty
+        /// capture ends the attempt with its message.
+        /// </summary>
+        private async Task BiometricAuthenticationAsync()
+        {
+            DeviceSettings deviceSettings = ConfigResponse.DeviceSettings ?? new DeviceSettings();
+            int retries = ConfigResponse.RetryAttempt > 0 ? ConfigResponse.RetryAttempt : 3;
+            for (int attempt = 1; ; attempt++)
+            {
+                byte[] capture = null;
+                try
+                {
+                    capture = deviceApi.HasAgent ? await deviceApi.CaptureAsync(deviceSettings, CancellationToken.None) : await Proxy.CaptureAsync(deviceSettings);
+                }
+                catch (Certify.SDK.SDKException ex) when (ex.ResultCode == ResultCode.DeviceNotFound)
+                {
+                    ShowMessage(Resources.NoDevice);
+                    return;
+                }
+                catch (Exception ex)
+                {
+                    _logger.Warn(ex, "BiometricAuthentication capture");
+                }
+                if (capture == null || capture.Length == 0)
+                {
+                    ShowMessage(Resources.CaptureFailed);
+                    return;
+                }
+
+                BiometricResponse response = await api.VerifyBiometricAsync(capture, deviceSettings.SessionKey, CancellationToken.None);
+                if (response?.ResponseCode == 1)
+                {
+                    if (!string.IsNullOrEmpty(response.Id))
+                    {
+                        UserId = response.Id;
+                    }
+                    Proxy.OnSdkEvent(new SdkEventArgs { EventType = SdkEventType.Success, SAMLToken = response.SamlAssertion, UserId = UserId });
+                    return;
+                }
+                if (attempt >= retries)
+                {
+                    AuthenticationStatus = AuthenticationStatus.Failed;
+                    ShowMessage(Resources.MaxRetries);
+                    return;
+                }
+                RaiseScriptEvent(MessageType.GuideMessage, Resources.RetryInvalidBio);
+            }
+        }
+
         #endregion Verification methods
 
         public event EventHandler<ScriptEventArgs> ScriptEvents;
@@ -460,6 +510,10 @@ namespace DrareDor
                     break;
                 case MessageType.PushCancel:
                     Proxy?.OnSdkEvent(new SdkEventArgs { EventType = SdkEventType.Cancel, Message = Resources.PushCancel });
+                    break;
+                case MessageType.BleCancel:
+                    _cancelAuth?.CancelAuth();
+                    Proxy?.OnSdkEvent(new SdkEventArgs { EventType = SdkEventType.Cancel, Message = Resources.BleCancel });
                     break;
             }
         }

@@ -85,7 +85,12 @@ namespace DrareDor.Citrix {
   public enum Actions {
     Capture, GuideMessage,CaptureData,Cancel,CancelResponse,BleOtp, FpDeviceCheck,
     FpDeviceCheckResponse,
-    Error=100
+    Error=100,
+    // The request names CitrixProxy sends under.
+    TriggerCapture = Capture,
+    CancelCapture = Cancel,
+    GetBleOtp = BleOtp,
+    CheckFpDevice = FpDeviceCheck
   }
 
   static class Native

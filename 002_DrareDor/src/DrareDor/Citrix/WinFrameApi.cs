@@ -7,7 +7,6 @@ using System.Threading;
 using NLog;
 
 using static DrareDor.Classes.ReceiverHelper;
-using static DrareDor.Common;
 
 namespace DrareDor.Citrix
 {

@@ -1,6 +1,7 @@
 using Miberen.SDK;
 using MibeRen.Epic.Shared;
 using Epic.Core.Authentication;
+using AuthenticationCommon = Epic.Core.Authentication.AuthenticationCommon;
 using Microsoft.ApplicationInsights;
 using Microsoft.ApplicationInsights.DataContracts;
 using Newtonsoft.Json;

@@ -2,6 +2,7 @@ using System;
 using System.Net.Http;
 using System.Windows.Forms;
 using Epic.Core.Authentication;
+using AuthenticationCommon = Epic.Core.Authentication.AuthenticationCommon;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -350,7 +350,7 @@ namespace DrareDor.SubSpace
                     _userName = PtrToStringAnsiBounded(offset, receiveBufferSize - (int)userNameOffset);
                 }
             }
-            return (_samlAssertion, _userName);
+            return (_userName, _samlAssertion);
         }
 
         /// <summary>

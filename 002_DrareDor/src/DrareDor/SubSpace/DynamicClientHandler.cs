@@ -1,5 +1,5 @@
 using MibeRen.Epic.Shared;
-using MibeRen.Epic.Shared.DataModels;
+using static MibeRen.Epic.Shared.DataModels;
 using System.Collections.Generic;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;

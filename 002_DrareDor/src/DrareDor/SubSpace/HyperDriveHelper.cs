@@ -1,6 +1,6 @@
 using System;
 using MibeRen.Epic.Shared;
-using MibeRen.Epic.Shared.DataModels;
+using static MibeRen.Epic.Shared.DataModels;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using NLog;

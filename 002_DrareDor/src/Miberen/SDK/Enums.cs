@@ -60,6 +60,7 @@ namespace Miberen.API
         FacePush = 5,
         Push = 6,
         TOTP = 7,
+        Otp = TOTP,
         RFID = 10,
         SMS = 11,
         Call = 12,

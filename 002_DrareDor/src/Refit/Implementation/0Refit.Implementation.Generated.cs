@@ -97,7 +97,7 @@ namespace Refit.Implementation
                 // interface; otherwise it throws InvalidCastException at call time.
                 // ConfigureAwait(false) resumes off the Windows Forms UI thread, so a caller
                 // blocking on the result there does not deadlock.
-                return await (Task<authenticateResponse>)______func(Client, ______arguments).ConfigureAwait(false);
+                return await ((Task<authenticateResponse>)______func(Client, ______arguments)).ConfigureAwait(false);
             }
             
             /// <summary>
@@ -108,35 +108,35 @@ namespace Refit.Implementation
             {
                 var ______arguments = new object[] { request };
                 var ______func = requestBuilder.BuildRestResultFuncForMethod("LoginAsync", ______typeParameters0);
-                return await (Task<string>)______func(Client, ______arguments).ConfigureAwait(false);
+                return await ((Task<string>)______func(Client, ______arguments)).ConfigureAwait(false);
             }
             
             public async Task<LoginResponse> LoginAsync(ApiRequest request, System.Threading.CancellationToken ctoken)
             {
                 var ______arguments = new object[] { request, ctoken };
                 var ______func = requestBuilder.BuildRestResultFuncForMethod("LoginAsync", ______typeParameters1);
-                return await (Task<LoginResponse>)______func(Client, ______arguments).ConfigureAwait(false);
+                return await ((Task<LoginResponse>)______func(Client, ______arguments)).ConfigureAwait(false);
             }
             
             public async Task<UserAuthFactorList> AuthFactorListAsync(ApiRequest request)
             {
                 var ______arguments = new object[] { request };
                 var ______func = requestBuilder.BuildRestResultFuncForMethod("AuthFactorListAsync", ______typeParameters2);
-                return await (Task<UserAuthFactorList>)______func(Client, ______arguments).ConfigureAwait(false);
+                return await ((Task<UserAuthFactorList>)______func(Client, ______arguments)).ConfigureAwait(false);
             }
             
             public async Task<LocalApplicationSettings> AppAuthSettingsAsync(ApiRequest request)
             {
                 var ______arguments = new object[] { request };
                 var ______func = requestBuilder.BuildRestResultFuncForMethod("AppAuthSettingsAsync", ______typeParameters3);
-                return await (Task<LocalApplicationSettings>)______func(Client, ______arguments).ConfigureAwait(false);
+                return await ((Task<LocalApplicationSettings>)______func(Client, ______arguments)).ConfigureAwait(false);
             }
             
             public async Task<GetUserByRfidResponse> GetUserByRfidAsync(GetUserByRfidRequest request)
             {
                 var ______arguments = new object[] { request };
                 var ______func = requestBuilder.BuildRestResultFuncForMethod("GetUserByRfidAsync", ______typeParameters4);
-                return await (Task<GetUserByRfidResponse>)______func(Client, ______arguments).ConfigureAwait(false);
+                return await ((Task<GetUserByRfidResponse>)______func(Client, ______arguments)).ConfigureAwait(false);
             }
             
             /// <summary>
@@ -146,35 +146,35 @@ namespace Refit.Implementation
             {
                 var ______arguments = new object[] { request, data, ctoken };
                 var ______func = requestBuilder.BuildRestResultFuncForMethod("ProcessBiometricAsync", ______typeParameters5);
-                return await (Task<BiometricResponse>)______func(Client, ______arguments).ConfigureAwait(false);
+                return await ((Task<BiometricResponse>)______func(Client, ______arguments)).ConfigureAwait(false);
             }
             
             public async Task<InitializeFingerResponse> InitializeFingerAsync(DrareDor.Classes.InitializeFingerRequest request)
             {
                 var ______arguments = new object[] { request };
                 var ______func = requestBuilder.BuildRestResultFuncForMethod("InitializeFingerAsync", ______typeParameters6);
-                return await (Task<InitializeFingerResponse>)______func(Client, ______arguments).ConfigureAwait(false);
+                return await ((Task<InitializeFingerResponse>)______func(Client, ______arguments)).ConfigureAwait(false);
             }
             
             public async Task<NotifyUserForOtpResponse> NotifyUserForOTP(NotifyUserForOtpRequest request, System.Threading.CancellationToken ctoken)
             {
                 var ______arguments = new object[] { request, ctoken };
                 var ______func = requestBuilder.BuildRestResultFuncForMethod("NotifyUserForOTP", ______typeParameters7);
-                return await (Task<NotifyUserForOtpResponse>)______func(Client, ______arguments).ConfigureAwait(false);
+                return await ((Task<NotifyUserForOtpResponse>)______func(Client, ______arguments)).ConfigureAwait(false);
             }
             
             public async Task<AuthenticateRfidResponse> AuthenticateRfidAsync(AuthenticateRequest request, System.Threading.CancellationToken ctoken)
             {
                 var ______arguments = new object[] { request, ctoken };
                 var ______func = requestBuilder.BuildRestResultFuncForMethod("AuthenticateRfidAsync", ______typeParameters8);
-                return await (Task<AuthenticateRfidResponse>)______func(Client, ______arguments).ConfigureAwait(false);
+                return await ((Task<AuthenticateRfidResponse>)______func(Client, ______arguments)).ConfigureAwait(false);
             }
             
             public async Task<BiometricResponse> EpicAuthenticationAsync(EpicAuthenticateRequest request, System.Threading.CancellationToken ctoken)
             {
                 var ______arguments = new object[] { request, ctoken };
                 var ______func = requestBuilder.BuildRestResultFuncForMethod("EpicAuthenticationAsync", ______typeParameters9);
-                return await (Task<BiometricResponse>)______func(Client, ______arguments).ConfigureAwait(false);
+                return await ((Task<BiometricResponse>)______func(Client, ______arguments)).ConfigureAwait(false);
             }
             
             /// <summary>
@@ -185,77 +185,77 @@ namespace Refit.Implementation
             {
                 var ______arguments = new object[] { request, token };
                 var ______func = requestBuilder.BuildRestResultFuncForMethod("MobileAsync", ______typeParameters10);
-                return await (Task<authenticateResponse>)______func(Client, ______arguments).ConfigureAwait(false);
+                return await ((Task<authenticateResponse>)______func(Client, ______arguments)).ConfigureAwait(false);
             }
             
             async Task<string> IMiberenApi.LoginAsync(LoginAsyncRequest request)
             {
                 var ______arguments = new object[] { request };
                 var ______func = requestBuilder.BuildRestResultFuncForMethod("LoginAsync", ______typeParameters11);
-                return await (Task<string>)______func(Client, ______arguments).ConfigureAwait(false);
+                return await ((Task<string>)______func(Client, ______arguments)).ConfigureAwait(false);
             }
             
             async Task<LoginResponse> IMiberenApi.LoginAsync(ApiRequest request, System.Threading.CancellationToken ctoken)
             {
                 var ______arguments = new object[] { request, ctoken };
                 var ______func = requestBuilder.BuildRestResultFuncForMethod("LoginAsync", ______typeParameters12);
-                return await (Task<LoginResponse>)______func(Client, ______arguments).ConfigureAwait(false);
+                return await ((Task<LoginResponse>)______func(Client, ______arguments)).ConfigureAwait(false);
             }
             
             async Task<UserAuthFactorList> IMiberenApi.AuthFactorListAsync(ApiRequest request)
             {
                 var ______arguments = new object[] { request };
                 var ______func = requestBuilder.BuildRestResultFuncForMethod("AuthFactorListAsync", ______typeParameters13);
-                return await (Task<UserAuthFactorList>)______func(Client, ______arguments).ConfigureAwait(false);
+                return await ((Task<UserAuthFactorList>)______func(Client, ______arguments)).ConfigureAwait(false);
             }
             
             async Task<LocalApplicationSettings> IMiberenApi.AppAuthSettingsAsync(ApiRequest request)
             {
                 var ______arguments = new object[] { request };
                 var ______func = requestBuilder.BuildRestResultFuncForMethod("AppAuthSettingsAsync", ______typeParameters14);
-                return await (Task<LocalApplicationSettings>)______func(Client, ______arguments).ConfigureAwait(false);
+                return await ((Task<LocalApplicationSettings>)______func(Client, ______arguments)).ConfigureAwait(false);
             }
             
             async Task<GetUserByRfidResponse> IMiberenApi.GetUserByRfidAsync(GetUserByRfidRequest request)
             {
                 var ______arguments = new object[] { request };
                 var ______func = requestBuilder.BuildRestResultFuncForMethod("GetUserByRfidAsync", ______typeParameters15);
-                return await (Task<GetUserByRfidResponse>)______func(Client, ______arguments).ConfigureAwait(false);
+                return await ((Task<GetUserByRfidResponse>)______func(Client, ______arguments)).ConfigureAwait(false);
             }
             
             async Task<BiometricResponse> IMiberenApi.ProcessBiometricAsync(BiometricRequest request, global::Refit.ByteArrayPart data, System.Threading.CancellationToken ctoken)
             {
                 var ______arguments = new object[] { request, data, ctoken };
                 var ______func = requestBuilder.BuildRestResultFuncForMethod("ProcessBiometricAsync", ______typeParameters16);
-                return await (Task<BiometricResponse>)______func(Client, ______arguments).ConfigureAwait(false);
+                return await ((Task<BiometricResponse>)______func(Client, ______arguments)).ConfigureAwait(false);
             }
             
             async Task<InitializeFingerResponse> IMiberenApi.InitializeFingerAsync(DrareDor.Classes.InitializeFingerRequest request)
             {
                 var ______arguments = new object[] { request };
                 var ______func = requestBuilder.BuildRestResultFuncForMethod("InitializeFingerAsync", ______typeParameters17);
-                return await (Task<InitializeFingerResponse>)______func(Client, ______arguments).ConfigureAwait(false);
+                return await ((Task<InitializeFingerResponse>)______func(Client, ______arguments)).ConfigureAwait(false);
             }
             
             async Task<NotifyUserForOtpResponse> IMiberenApi.NotifyUserForOTP(NotifyUserForOtpRequest request, System.Threading.CancellationToken ctoken)
             {
                 var ______arguments = new object[] { request, ctoken };
                 var ______func = requestBuilder.BuildRestResultFuncForMethod("NotifyUserForOTP", ______typeParameters18);
-                return await (Task<NotifyUserForOtpResponse>)______func(Client, ______arguments).ConfigureAwait(false);
+                return await ((Task<NotifyUserForOtpResponse>)______func(Client, ______arguments)).ConfigureAwait(false);
             }
             
             async Task<AuthenticateRfidResponse> IMiberenApi.AuthenticateRfidAsync(AuthenticateRequest request, System.Threading.CancellationToken ctoken)
             {
                 var ______arguments = new object[] { request, ctoken };
                 var ______func = requestBuilder.BuildRestResultFuncForMethod("AuthenticateRfidAsync", ______typeParameters19);
-                return await (Task<AuthenticateRfidResponse>)______func(Client, ______arguments).ConfigureAwait(false);
+                return await ((Task<AuthenticateRfidResponse>)______func(Client, ______arguments)).ConfigureAwait(false);
             }
             
             async Task<BiometricResponse> IMiberenApi.EpicAuthenticationAsync(EpicAuthenticateRequest request, System.Threading.CancellationToken ctoken)
             {
                 var ______arguments = new object[] { request, ctoken };
                 var ______func = requestBuilder.BuildRestResultFuncForMethod("EpicAuthenticationAsync", ______typeParameters20);
-                return await (Task<BiometricResponse>)______func(Client, ______arguments).ConfigureAwait(false);
+                return await ((Task<BiometricResponse>)______func(Client, ______arguments)).ConfigureAwait(false);
             }
         }
     }

@@ -1,0 +1,1 @@
+alice-left-index-minutiae:12,40,88;23,71,19;56,13,102
