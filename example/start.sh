@@ -1,0 +1,25 @@
+#!/usr/bin/env bash
+# Starts the example host with what it needs: builds, starts the authentication server stand-in
+# on 127.0.0.1 (port AUTH_SERVER_PORT, default 5080), writes the plug-in's settings for this run
+# under ALLUSERSPROFILE (default .run/ in the checkout) and runs Example.exe under Mono on a
+# virtual display. Arguments go to Example.exe, e.g.: example/start.sh DirectAction UserID=alice Context=41
+set -euo pipefail
+root="$(cd "$(dirname "$0")/.." && pwd)"
+export ALLUSERSPROFILE="${ALLUSERSPROFILE:-$root/.run}" MONO_IOMAP=all
+port="${AUTH_SERVER_PORT:-5080}"
+
+dotnet build "$root/example/Example.csproj" -v q -nologo >/dev/null
+dotnet build "$root/stubs/AuthServer/AuthServer.csproj" -v q -nologo >/dev/null
+
+mkdir -p "$ALLUSERSPROFILE/MibeRen.Script"
+cat > "$ALLUSERSPROFILE/MibeRen.Script/settings.json" <<JSON
+{"ApplicationKey":"app-id","SecretKey":"app-secret","LaunchUrl":"http://127.0.0.1:$port","Timeout":1,"BleTimeout":10,"MaxRetries":3,"LogoutDelay":10,"EnableDiagnostics":true,"DeviceType":"AutoSelect"}
+JSON
+
+AUTH_SERVER_PORT=$port mono "$root/stubs/AuthServer/bin/Debug/net48/AuthServer.exe" &
+server=$!
+trap 'kill $server 2>/dev/null' EXIT
+sleep 1
+
+cd "$root/example/bin/Debug/net48"
+xvfb-run -a mono Example.exe "$@"
