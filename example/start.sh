@@ -1,8 +1,8 @@
 #!/usr/bin/env bash
 # Starts the example host with what it needs: builds, starts the authentication server stand-in
 # on 127.0.0.1 (port AUTH_SERVER_PORT, default 5080), writes the plug-in's settings for this run
-# under ALLUSERSPROFILE (default .run/ in the checkout) and runs Example.exe under Mono on a
-# virtual display. Arguments go to Example.exe, e.g.: example/start.sh DirectAction UserID=alice Context=41
+# under ALLUSERSPROFILE (default .run/ in the checkout) and runs Example.exe under Mono, on
+# $DISPLAY when set and otherwise on a virtual display. Arguments go to Example.exe, e.g.: example/start.sh DirectAction UserID=alice Context=41
 set -euo pipefail
 root="$(cd "$(dirname "$0")/.." && pwd)"
 export ALLUSERSPROFILE="${ALLUSERSPROFILE:-$root/.run}" MONO_IOMAP=all
@@ -22,4 +22,8 @@ trap 'kill $server 2>/dev/null' EXIT
 sleep 1
 
 cd "$root/example/bin/Debug/net48"
-xvfb-run -a mono Example.exe "$@"
+if [ -n "${DISPLAY:-}" ]; then
+  mono Example.exe "$@"
+else
+  xvfb-run -a mono Example.exe "$@"
+fi

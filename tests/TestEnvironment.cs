@@ -29,7 +29,7 @@ namespace Security.Tests
                 int port = ((IPEndPoint)probe.LocalEndpoint).Port;
                 probe.Stop();
                 Server = new AuthServer.AuthServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "users.json")).Start(port);
-                ConfigHelper.SaveConfig(new ConfigModel { ServerUrl = Server.Url, ApplicationId = "app-id", ApplicationKey = "app-secret", MaxRetries = 3 });
+                ConfigHelper.SaveConfig(new ConfigModel { ServerUrl = Server.Url, ApplicationId = "app-id", ApplicationKey = "app-secret", MaxRetries = 3, EnableDiagnostics = true });
             }
         }
 

@@ -243,8 +243,7 @@ namespace AuthServer
             var user = FindByBadge((string)body["authentication_id"]);
             var expected = FindUser((string)body["user_name"]);
             var reply = Result(user != null && (expected == null || expected == user), user, (string)body["SamlAudience"], "Badge not enrolled for this user");
-            if (user != null)
-                reply["response_data"] = new JObject { ["UserName"] = user["userName"], ["UniqueUserId"] = user["uniqueUserId"] }.ToString(Formatting.None);
+            reply["response_data"] = new JObject { ["UserName"] = user?["userName"], ["UniqueUserId"] = user?["uniqueUserId"] }.ToString(Formatting.None);
             return reply;
         }
 

@@ -8,7 +8,9 @@ namespace DrareDor.Views
 {
     /// <summary>
     /// PIN or one-time code entry. The form verifies the code and, on a wrong one, shows its retry
-    /// text here through ShowMessage. Typing "push" asks for a push approval instead.
+    /// text here through ShowMessage. Typing "push" asks for a push approval instead; the Push
+    /// button switches to waiting for the approval, since showing a view removes the form's own
+    /// method buttons.
     /// </summary>
     public class Otp : UserControl
     {
@@ -19,6 +21,7 @@ namespace DrareDor.Views
         private TextBox txtCode;
         private Button btnCancel;
         private Button btnSubmit;
+        private Button btnPush;
 
         public Otp()
         {
@@ -59,6 +62,11 @@ namespace DrareDor.Views
             tokenSource.Cancel();
         }
 
+        private void btnPush_Click(object sender, EventArgs e)
+        {
+            (ParentForm as User)?.RaiseScriptEvent(MessageType.ShowPush, Properties.Resources.SwitchToPush);
+        }
+
         protected override void Dispose(bool disposing)
         {
             if (disposing)
@@ -75,6 +83,7 @@ namespace DrareDor.Views
             this.txtCode = new TextBox();
             this.btnCancel = new Button();
             this.btnSubmit = new Button();
+            this.btnPush = new Button();
             this.tableLayoutPanel1.SuspendLayout();
             this.SuspendLayout();
             // 
@@ -87,13 +96,15 @@ namespace DrareDor.Views
             this.tableLayoutPanel1.Controls.Add(this.txtCode, 0, 1);
             this.tableLayoutPanel1.Controls.Add(this.btnCancel, 0, 2);
             this.tableLayoutPanel1.Controls.Add(this.btnSubmit, 1, 2);
+            this.tableLayoutPanel1.Controls.Add(this.btnPush, 1, 3);
             this.tableLayoutPanel1.Dock = DockStyle.Fill;
             this.tableLayoutPanel1.Margin = new Padding(0);
             this.tableLayoutPanel1.Name = "tableLayoutPanel1";
-            this.tableLayoutPanel1.RowCount = 3;
+            this.tableLayoutPanel1.RowCount = 4;
             this.tableLayoutPanel1.RowStyles.Add(new RowStyle(SizeType.Absolute, 140F));
             this.tableLayoutPanel1.RowStyles.Add(new RowStyle(SizeType.Absolute, 50F));
             this.tableLayoutPanel1.RowStyles.Add(new RowStyle(SizeType.Absolute, 40F));
+            this.tableLayoutPanel1.RowStyles.Add(new RowStyle(SizeType.Absolute, 50F));
             this.tableLayoutPanel1.Size = new Size(450, 280);
             // 
             // info
@@ -137,6 +148,16 @@ namespace DrareDor.Views
             this.btnSubmit.Text = "Submit";
             this.btnSubmit.UseVisualStyleBackColor = false;
             this.btnSubmit.Click += new EventHandler(this.btnSubmit_Click);
+            // 
+            // btnPush
+            // 
+            this.btnPush.Dock = DockStyle.Left;
+            this.btnPush.FlatStyle = FlatStyle.Flat;
+            this.btnPush.Margin = new Padding(5, 10, 0, 0);
+            this.btnPush.Name = "btnPush";
+            this.btnPush.Size = new Size(130, 40);
+            this.btnPush.Text = "Push";
+            this.btnPush.Click += new EventHandler(this.btnPush_Click);
             // 
             // Otp
             // 
