@@ -17,9 +17,17 @@ cat > "$ALLUSERSPROFILE/MibeRen.Script/settings.json" <<JSON
 JSON
 
 AUTH_SERVER_PORT=$port mono "$root/stubs/AuthServer/bin/Debug/net48/AuthServer.exe" &
-server=$!
-trap 'kill $server 2>/dev/null' EXIT
-sleep 1
+pids=$!
+# STUB_CITRIX_PORT makes the session a Citrix one, with the client device stand-in on that port.
+if [ -n "${STUB_CITRIX_PORT:-}" ]; then
+  dotnet build "$root/stubs/CitrixClient/CitrixClient.csproj" -v q -nologo >/dev/null
+  mono "$root/stubs/CitrixClient/bin/Debug/net48/CitrixClient.exe" &
+  pids="$pids $!"
+fi
+trap 'kill $pids 2>/dev/null' EXIT
+for p in $port ${STUB_CITRIX_PORT:-}; do
+  for _ in $(seq 50); do (exec 3<>"/dev/tcp/127.0.0.1/$p") 2>/dev/null && break; sleep 0.2; done
+done
 
 cd "$root/example/bin/Debug/net48"
 if [ -n "${DISPLAY:-}" ]; then

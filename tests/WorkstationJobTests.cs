@@ -14,21 +14,21 @@ namespace Security.Tests
     /// <summary>
     /// The plug-in as the host drives it, with the authentication server and agent stand-ins.
     /// </summary>
-    public class WorkstationJobTests : IDisposable
+    public abstract class HostedPluginTests : IDisposable
     {
-        const string Assertion = "<Assertion><Subject>alice</Subject><Audience>aud</Audience></Assertion>";
-        readonly TestEnvironment _env = new TestEnvironment(server: true);
-        readonly RecordingHost _host = new RecordingHost();
-        readonly string _taps = Path.GetTempFileName();
-        IAuthenticationNET _plugin;
+        protected const string Assertion = "<Assertion><Subject>alice</Subject><Audience>aud</Audience></Assertion>";
+        protected readonly TestEnvironment _env = new TestEnvironment(server: true);
+        protected readonly RecordingHost _host = new RecordingHost();
+        protected readonly string _taps = Path.GetTempFileName();
+        protected IAuthenticationNET _plugin;
 
-        public WorkstationJobTests()
+        protected HostedPluginTests()
         {
             Environment.SetEnvironmentVariable("STUB_BADGE_FILE", _taps);
             Environment.SetEnvironmentVariable("STUB_AGENT_USER", "alice");
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             _plugin?.StopAction();
             _plugin?.Destroy();
@@ -40,14 +40,14 @@ namespace Security.Tests
         /// <summary>
         /// The workstation as the agent and the plug-in's own record both see it.
         /// </summary>
-        static void Workstation(WorkStationLockStates state, LocalStateManager.LocalStates local = LocalStateManager.LocalStates.None)
+        protected static void Workstation(WorkStationLockStates state, LocalStateManager.LocalStates local = LocalStateManager.LocalStates.None)
         {
             AgentComm.State = state;
             LocalStateManager.GetInstance().UpdateState(new WorkStationInfo(state, SessionEndBehavior.None, "alice", "CORP", "", "", false));
             LocalStateManager.GetInstance().SetLocalState(local);
         }
 
-        Dictionary<string, string> Perform(AuthenticationAction action, bool async, out bool failed, out string error, params string[] requested)
+        protected Dictionary<string, string> Perform(AuthenticationAction action, bool async, out bool failed, out string error, params string[] requested)
         {
             _plugin = new LogonContextWrapper();
             _plugin.Initialize(_host, new Dictionary<string, string> { { "SupportsAsynchronous", async.ToString() }, { "SupportsLaunchNextDevice", "true" } }, out _, out _);
@@ -55,11 +55,14 @@ namespace Security.Tests
             return _plugin.PerformAction(AuthenticationObject.NursingRover, action, info, out failed, out error);
         }
 
-        Dictionary<string, string> Search(bool async, out bool failed, out string error, string user = "alice", string editable = "true") =>
+        protected Dictionary<string, string> Search(bool async, out bool failed, out string error, string user = "alice", string editable = "true") =>
             Perform(AuthenticationAction.Search, async, out failed, out error, "UserID=" + user, "UserIDEditable=" + editable, "SAMLAudience=aud", "Context=0", "HubUrl=http://127.0.0.1:9", "HubTopic=topic");
 
-        int EpicAuthentications => _env.Server.Requests.Count(r => r.StartsWith("/EpicAuthentication"));
+        protected int EpicAuthentications => _env.Server.Requests.Count(r => r.StartsWith("/EpicAuthentication"));
+    }
 
+    public class WorkstationJobTests : HostedPluginTests
+    {
         [Fact]
         public void WorkstationSignIn()
         {
