@@ -50,18 +50,23 @@ namespace Security.Tests
         /// <summary>
         /// Opens the dialog; the display counts as just used, so its idle timer starts afresh.
         /// </summary>
-        public DialogDriver(string user, string context, bool editable = false)
+        public DialogDriver(string user, string context, bool editable = false, IAuthenticationNET plugin = null)
         {
             IntPtr display = XOpenDisplay(IntPtr.Zero);
             XResetScreenSaver(display);
             XCloseDisplay(display);
-            IAuthenticationNET plugin = new LogonContextWrapper();
-            plugin.Initialize(new RecordingHost(), new Dictionary<string, string>(), out _, out _);
+            bool own = plugin == null;
+            if (own)
+            {
+                plugin = new LogonContextWrapper();
+                plugin.Initialize(new RecordingHost(), new Dictionary<string, string>(), out _, out _);
+            }
             var info = new Dictionary<string, string> { { "UserID", user }, { "UserIDEditable", editable.ToString() }, { "SAMLAudience", "aud" }, { "Context", context } };
             _action = Task.Run(() =>
             {
                 var response = plugin.PerformAction(AuthenticationObject.NursingRover, AuthenticationAction.DirectAction, info, out bool failed, out string error);
-                plugin.Destroy();
+                if (own)
+                    plugin.Destroy();
                 return (response, failed, error);
             });
         }

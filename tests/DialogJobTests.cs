@@ -189,6 +189,23 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void ASecondDialogReportsItsOwnResult()
+        {
+            Epic.Core.Authentication.AuthenticationInterfaces.IAuthenticationNET plugin = new LogonContextWrapper();
+            plugin.Initialize(new RecordingHost(), new System.Collections.Generic.Dictionary<string, string>(), out _, out _);
+            var dialog = new DialogDriver("bob", "41", plugin: plugin);
+            Submit(dialog.View<Otp>(), "5678");
+            Signed("bob", dialog.Result());
+
+            dialog = new DialogDriver("bob", "41", plugin: plugin);
+            var form = dialog.Form;
+            dialog.View<Otp>();
+            form.BeginInvoke(new Action(form.Close));
+            Assert.Equal("3\aUser Cancelled", dialog.Result().error);
+            plugin.Destroy();
+        }
+
+        [Fact]
         public void IdleTimeout()
         {
             var dialog = new DialogDriver("bob", "41");

@@ -98,7 +98,11 @@ namespace Security.Tests
             Assert.False(AgentComm.Monitoring);
             File.WriteAllText(_taps, "BADGE-ALICE\n");
             Assert.False(_host.Completed.TryTake(out _, TimeSpan.FromSeconds(3)));
-            _plugin = null;
+
+            // The plug-in stays loaded: a later badge session listens again.
+            _plugin.PerformAction(AuthenticationObject.NursingRover, AuthenticationAction.PassiveLogin, new Dictionary<string, string> { { "Context", "62" } }, out _, out _);
+            Assert.True(_host.Completed.TryTake(out tap, TimeSpan.FromSeconds(20)));
+            Assert.Equal("1001", tap.response["ID"]);
         }
 
         [Fact]

@@ -340,6 +340,8 @@ namespace DrareDor
             // This signals cancellation to any work holding the context's token for the current
             // action.
             EpicContext.CancellationTokenSource.Cancel();
+            // The plug-in stays loaded, so the next action gets a token of its own.
+            EpicContext.CancellationTokenSource = new CancellationTokenSource();
         }
 
         private static string GetDomain() {

@@ -64,6 +64,8 @@ namespace DrareDor.Classes
 
             try
             {	
+                // Each dialog reports its own result, never the previous dialog's.
+                SdkResponse = null;
 				// If we cannot load Idkit, we will stop here and signal app to exit
                 if (LoadIdkit() == false)
                 {
