@@ -30,8 +30,6 @@ namespace MibeRen.Agent.Comm
         /// </summary>
         public static (bool result, int code)? LastLoginResult { get; private set; }
 
-        public static bool TapToLogoff { get; private set; }
-
         public static string UserName => Environment.GetEnvironmentVariable("STUB_AGENT_USER") ?? "alice";
 
         public static WorkStationLockStates State
@@ -157,11 +155,7 @@ namespace MibeRen.Agent.Comm
 
         public bool IsReaderConnected() => !string.IsNullOrEmpty(BadgeFile);
 
-        public bool EnableTapToLogoff(bool enable)
-        {
-            TapToLogoff = enable;
-            return IsReaderConnected();
-        }
+        public bool EnableTapToLogoff(bool enable) => IsReaderConnected();
 
         public bool StartRfidMonitoring()
         {
