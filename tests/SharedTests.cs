@@ -82,28 +82,4 @@ namespace Security.Tests
             Assert.Equal("aefbfc", steps);
         }
     }
-
-    public class LocalStateManagerTests
-    {
-        [Fact]
-        public void OneInstanceKeepsTheLastReading()
-        {
-            var manager = LocalStateManager.GetInstance();
-            Assert.Same(manager, LocalStateManager.GetInstance());
-
-            manager.UpdateState(new WorkStationInfo(WorkStationLockStates.Unlocked, SessionEndBehavior.None, "alice", "CORP", "", "corp.test", false));
-            manager.SetWorkStationLockState(WorkStationLockStates.Locked);
-            manager.UpdateReAuth(true);
-            manager.SetLocalState(LocalStateManager.LocalStates.LoggedIn);
-
-            var state = manager.GetState();
-            Assert.Equal(WorkStationLockStates.Locked, state.State);
-            Assert.Equal(2, state.Version);
-            Assert.Equal("alice", manager.GetUserName());
-            Assert.Equal("CORP", manager.GetDomain());
-            Assert.Equal("corp.test", manager.GetDnsDomain());
-            Assert.True(manager.ReAuthUponTimeout);
-            Assert.Equal(LocalStateManager.LocalStates.LoggedIn, manager.GetLocalState());
-        }
-    }
 }

@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace MibeRen.Epic.Shared
 {
     /// <summary>
-    /// Implicit values run 0 to 5, so Unknown is also default(WorkStationLockStates).
+    /// Implicit values run 0 to 8 (the aliases below reuse them), so Unknown is still default(WorkStationLockStates).
     /// </summary>
     public enum WorkStationLockStates
     {
