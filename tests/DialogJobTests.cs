@@ -71,6 +71,16 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void ALockedAccountKeepsItsMessage()
+        {
+            var dialog = new DialogDriver("carol", "41");
+            var message = dialog.View<Messages>();
+            Assert.Equal(Resources.AccountLocked, message.Message);
+            DialogDriver.Click(message, "btnSubmit");
+            Assert.Equal("1\aError Occured: " + Resources.AccountLocked, dialog.Result().error);
+        }
+
+        [Fact]
         public void CancelAnswersWithTheCancelCode()
         {
             var dialog = new DialogDriver("bob", "41");

@@ -89,10 +89,14 @@ namespace Security.Tests
             Assert.Equal(Assertion, tap.response["SAMLToken"]);
             Assert.Contains(_env.Server.Requests, r => r.StartsWith("/getUserDetailsByRFID") && r.Contains("BADGE-ALICE"));
 
-            // An unknown badge is reported as the listener reports every result: Success, without a token.
+            // An unknown badge is no sign-in: the host hears Cancel, without a token.
             File.WriteAllText(_taps, "BADGE-NOBODY\n");
             Assert.True(_host.Completed.TryTake(out tap, TimeSpan.FromSeconds(20)));
+            Assert.Equal(AuthenticationResult.Cancel, tap.result);
             Assert.Empty(tap.response);
+            // The badge itself is a credential and stays out of the log.
+            NLog.LogManager.Flush();
+            Assert.DoesNotContain("BADGE-", File.ReadAllText(Path.Combine(_env.Directory, "MibeRen.Script", "DrareDor.log")));
 
             _plugin.StopAction();
             Assert.False(AgentComm.Monitoring);
@@ -138,6 +142,13 @@ namespace Security.Tests
             Assert.Equal("true", response["IsAsynchronous"]);
             Assert.Equal("true", response["LaunchNextDevice"]);
             Assert.Equal(0, EpicAuthentications);
+
+            // The later answer, when the second factor fails, is no sign-in.
+            Environment.SetEnvironmentVariable("STUB_AGENT_USER", "mallory");
+            AppState.WorkFlowHandler.Authenticate();
+            Assert.True(_host.Completed.TryTake(out var later, TimeSpan.FromSeconds(20)));
+            Assert.Equal(AuthenticationResult.Cancel, later.result);
+            Environment.SetEnvironmentVariable("STUB_AGENT_USER", "alice");
 
             // A host that cannot wait gets the token at once.
             response = Search(async: false, out failed, out _);

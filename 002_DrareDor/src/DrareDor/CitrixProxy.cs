@@ -127,7 +127,8 @@ namespace DrareDor
                     citrix.Close();
 
 
-                while (action == Actions.GuideMessage)
+                // After a cancel the channel is closed, so nothing more is read from it.
+                while (!_cancelled && action == Actions.GuideMessage)
                 {
                     var msg = System.Text.Encoding.UTF8.GetString(buffer);
                     if (Enum.TryParse<GuideMessage>(msg, out GuideMessage g))
@@ -201,6 +202,7 @@ namespace DrareDor
                 }, buffer);
 
                 var (action, result) = citrix.Read();
+                citrix.Close();
 
                 if (action != Actions.BleOtp)
                 {
@@ -212,6 +214,7 @@ namespace DrareDor
             catch (Exception exp)
             {
                 _log.Error(exp, "GetBleOtp");
+                citrix.Close();
             }
             return Array.Empty<byte>();
         }

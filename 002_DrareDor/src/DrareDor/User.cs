@@ -126,14 +126,14 @@ namespace DrareDor
 
                 _rfid = false;
                 // Server initialisation runs off the UI thread, so every control change inside
-                // this block must go through ShowView or RaiseScriptEvent, which marshal to the
-                // form. Setting Biometric.Visible directly below happens on a worker thread.
+                // this block must go through ShowView, RaiseScriptEvent or InvokeIfRequired, which
+                // marshal to the form.
                 Task.Run(async () =>
                 {
-                    await InitializeWithServerConfigAsync();
-                    // ConfigResponse is assigned inside the awaited call before the API result is
-                    // inspected. If InitializeAsync throws, it stays null and this line throws
-                    // inside the task, where no handler catches it.
+                    // A failed initialisation has shown its message, which stays; no method view
+                    // replaces it.
+                    if (!await InitializeWithServerConfigAsync())
+                        return;
                     _logger.Trace($"OnLoad context:{_context}, Fingerprint:{ConfigResponse.Feature.Biometric}, Rfid:{ConfigResponse.Feature.Rfid}, Otp:{ConfigResponse.Feature.Otp}");
                     // RFID logic
                     if (_context != "41" && _context != "42" && _rfidProxy.IsDeviceConnected())
@@ -162,7 +162,7 @@ namespace DrareDor
                     {
                         _logger.Trace($"OnLoad OTP processing");
                         ShowView(new Otp());
-                        Biometric.Visible = false;
+                        this.InvokeIfRequired(() => Biometric.Visible = false);
                     }
                 });
             }
@@ -172,8 +172,9 @@ namespace DrareDor
             }
         }
 
-        private async Task InitializeWithServerConfigAsync()
+        private async Task<bool> InitializeWithServerConfigAsync()
         {
+            bool ready = false;
             try
             {
                 // start idle timer
@@ -204,6 +205,7 @@ namespace DrareDor
                         else
                         {
                             _logger.Info($"Ignoring user not found for this context");
+                            ready = true;
                         }
                     }
                     else if (config.Message == "Error In Retriving EPCS Data" || config.Message == "TerminalId is invalid.")
@@ -227,6 +229,10 @@ namespace DrareDor
                 {
                     ShowMessage(Resources.LoginFail);
                 }
+                else
+                {
+                    ready = true;
+                }
                 // Activate is marshalled because this method runs on a worker thread started from
                 // OnLoad.
                 this.InvokeIfRequired(() => Activate());
@@ -236,6 +242,7 @@ namespace DrareDor
                 _logger.Warn(ex);
                 ShowMessage(Resources.WebserverError);
             }
+            return ready;
         }
 
         public void Timer_Tick(object sender, EventArgs e)
@@ -411,8 +418,8 @@ namespace DrareDor
         /// </summary>
         private async Task BiometricAuthenticationAsync()
         {
-            DeviceSettings deviceSettings = ConfigResponse.DeviceSettings ?? new DeviceSettings();
-            int retries = ConfigResponse.RetryAttempt > 0 ? ConfigResponse.RetryAttempt : 3;
+            DeviceSettings deviceSettings = ConfigResponse?.DeviceSettings ?? new DeviceSettings();
+            int retries = ConfigResponse?.RetryAttempt > 0 ? ConfigResponse.RetryAttempt : 3;
             for (int attempt = 1; ; attempt++)
             {
                 byte[] capture = null;
@@ -467,7 +474,7 @@ namespace DrareDor
             switch (eventArgs.MessageType)
             {
                 case MessageType.ShowBiometric:
-                    ShowView(new Bio(ConfigResponse.Feature.Otp));
+                    ShowView(new Bio(ConfigResponse?.Feature.Otp ?? false));
                     // Biometric capture blocks, so it runs on a worker task. Guide messages reach
                     // the Bio view through GuideMessage events.
                     Task.Run(async () =>
@@ -490,7 +497,7 @@ namespace DrareDor
                     ShowView(new Otp());
                     // The fingerprint button is shown on the code view only when the server
                     // enables biometrics. It does not check whether a reader is connected.
-                    Biometric.Visible = ConfigResponse.Feature.Biometric;
+                    Biometric.Visible = ConfigResponse?.Feature.Biometric ?? false;
                     break;
                 case MessageType.ShowMessage:
                     ShowView(new Messages(eventArgs.Message));

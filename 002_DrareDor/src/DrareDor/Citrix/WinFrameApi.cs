@@ -107,7 +107,14 @@ namespace DrareDor.Citrix
             s = string.Format("Write<T> uuid, size {0}", structSize + buffer.Length);
             _log.Trace(s);
 
-            Write(ptr, structSize + buffer.Length);
+            try
+            {
+                Write(ptr, structSize + buffer.Length);
+            }
+            finally
+            {
+                Marshal.FreeCoTaskMem(ptr);
+            }
         }
 
         public void Write(byte[] buffer)
@@ -157,12 +164,11 @@ namespace DrareDor.Citrix
         {
             _log.Trace("Read enter");
             CancellationTokenSource = new CancellationTokenSource();
+            IntPtr unplayed_buffer = Marshal.AllocHGlobal(MAX_DATA_SIZE);
 
             try
             {
                 CancellationTokenSource.Token.ThrowIfCancellationRequested();
-
-                IntPtr unplayed_buffer = Marshal.AllocHGlobal(MAX_DATA_SIZE);
 
                 bool ret = Native.WFVirtualChannelRead(_channel, TIME_OUT, unplayed_buffer, MAX_DATA_SIZE, out UInt32 bytesRead);
                 if (!ret)
@@ -234,6 +240,10 @@ namespace DrareDor.Citrix
             catch (Exception e)
             {
                 _log.Error(e, "Read exception");
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(unplayed_buffer);
             }
             // Read never throws to the caller; read failures and invalid lengths all end here as
             // Error with an empty payload.

@@ -98,6 +98,7 @@ namespace DrareDor.Classes
 		private async Task GattServiceAsync(string uuid, CancellationToken token)
 		{
 			_sem = new System.Threading.SemaphoreSlim(0, 1);
+			_data = null;
 			try
 			{
 				_gattServiceProvider = await CreateGattServiceProviderAsync();
@@ -122,7 +123,7 @@ namespace DrareDor.Classes
 						_logger.Trace($"WriteRequested state: {request.State}, len: {len}, got ble otp from mobile, sem: {_sem.CurrentCount}");
 						_data = new byte[len];
 						request.Value?.CopyTo(_data);
-						if (_sem.CurrentCount == 1)
+						if (_sem.CurrentCount == 0)
 						{
 							_logger.Trace("WriteRequested release sem");
 							_sem.Release();
@@ -142,7 +143,8 @@ namespace DrareDor.Classes
 						try
 						{
 							_logger.Trace("WriteRequested release sem");
-							_sem.Release();
+							if (_sem.CurrentCount == 0)
+								_sem.Release();
 						}
 						catch (Exception exs)
 						{

@@ -114,10 +114,11 @@ namespace DrareDor.Classes
                     if (epicContext.ParentWindowHandle != IntPtr.Zero)
                     {
                         var nativeWindow = new NativeWindow();
-                        // Wrapping the host handle makes it the dialog's owner without taking over
-                        // that window.
+                        // Wrapping the host handle makes it the dialog's owner; the handle is
+                        // released when the dialog closes.
                         nativeWindow.AssignHandle(epicContext.ParentWindowHandle);
                         ui.ShowDialog(nativeWindow);
+                        nativeWindow.ReleaseHandle();
                     }
                     else
                         ui.ShowDialog();

@@ -257,7 +257,7 @@ namespace DrareDor.Classes
                     (result, cardData) = GetRfidData(cancellationTokenSource.Token);
                     if (!string.IsNullOrEmpty(cardData))
                     {
-                        var msg = "CaptureRFID got " + cardData;
+                        var msg = "CaptureRFID got a badge read";
                         _logger.Trace(msg);
                         EventLog.WriteEntry("DrareDor", msg);
 
@@ -318,9 +318,8 @@ namespace DrareDor.Classes
         }
 
         /// <summary>
-        /// Runs passive sign-ins until cancelled. Every badge result, success or not, is reported
-        /// to the host as Success with its response dictionary, then it waits 2 seconds before
-        /// listening again.
+        /// Runs passive sign-ins until cancelled. Each badge result is reported to the host, a
+        /// failed or cancelled one as Cancel, then it waits 2 seconds before listening again.
         /// </summary>
         private async Task PassiveActionListenerAsync(CancellationTokenSource cancellationTokenSource)
         {
@@ -344,7 +343,7 @@ namespace DrareDor.Classes
                 EventLog.WriteEntry("DrareDor", msg);
                 _logger.Trace(msg);
 
-                if(!EpicContext.AuthenticationHost.ActionComplete(AuthenticationCommon.AuthenticationResult.Success, response, "COM.MIBEREN.EPIC"))
+                if(!EpicContext.AuthenticationHost.ActionComplete(failed ? AuthenticationCommon.AuthenticationResult.Cancel : AuthenticationCommon.AuthenticationResult.Success, response, "COM.MIBEREN.EPIC"))
                     _logger.Error("HandlePassiveAction(Async) failed.");
                 await Task.Delay(2000);
             }
@@ -473,7 +472,7 @@ namespace DrareDor.Classes
 
         /// <summary>
         /// Completes a deferred search: second factor for the current user, then reported to the
-        /// host as Success with whatever response was built.
+        /// host as Success with the response built, or as Cancel when it failed.
         /// </summary>
         public void Authenticate()
         {
@@ -492,7 +491,7 @@ namespace DrareDor.Classes
             AppState.SAMLAssertion = token;
 
             EventLog.WriteEntry("DrareDor", message);
-            if (!EpicContext.AuthenticationHost.ActionComplete(AuthenticationCommon.AuthenticationResult.Success, response, "COM.MIBEREN.EPIC"))
+            if (!EpicContext.AuthenticationHost.ActionComplete(failed ? AuthenticationCommon.AuthenticationResult.Cancel : AuthenticationCommon.AuthenticationResult.Success, response, "COM.MIBEREN.EPIC"))
             {
                 _logger.Error("Authenticate ActionComplete failed.");
                 EventLog.WriteEntry("DrareDor", "Authenticate ActionComplete failed.");

@@ -237,15 +237,16 @@ namespace DrareDor.LogonContext
             IntPtr receiveBuffer = Marshal.AllocCoTaskMem(responseLength);
             if (receiveBuffer != IntPtr.Zero)
             {
-                // Waits up to one hour (3,600,000 ms) for the badge reply. The buffer is returned
-                // even if the read fails, so callers must free it either way.
+                // Waits up to one hour (3,600,000 ms) for the badge reply. A failed read frees the
+                // buffer and gives zero, so callers free only a buffer that holds a reply.
                 if (ReadFromVirtualChannel(channelHandle, 3600000, receiveBuffer, (uint)responseLength, out uint bytesRead))
                 {
                     return receiveBuffer;
                 }
+                Marshal.FreeCoTaskMem(receiveBuffer);
             }
 
-            return receiveBuffer;
+            return IntPtr.Zero;
         }
 
         /// <summary>
@@ -301,8 +302,8 @@ namespace DrareDor.LogonContext
                     VCSDKStatus status = WriteToCitrix(channelHandle, buffer, buffersize);
                     if (status == VCSDKStatus.Success)
                     {
-                        // The caller owns the reply buffer. Zero means the write or the allocation
-                        // failed.
+                        // The caller owns the reply buffer. Zero means the write, the read or the
+                        // allocation failed.
                         retValue = ReadFromCitrix(channelHandle);
                     }
                     CloseVirtualChannel(channelHandle);

@@ -48,9 +48,9 @@ namespace DrareDor.SubSpace
             {
                 using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(_installLocationKey))
                 {
-                    _installLocation = registryKey.GetValue(_installLocationValue) as string;
-                    registryKey.Close();
-                    success = true;
+                    _installLocation = registryKey?.GetValue(_installLocationValue) as string;
+                    registryKey?.Close();
+                    success = registryKey != null;
                 }
             }
             else
@@ -58,9 +58,9 @@ namespace DrareDor.SubSpace
                 using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
                 {
                     var registryKey = baseKey.OpenSubKey(_installLocationKey);
-                    _installLocation = registryKey.GetValue(_installLocationValue) as string;
+                    _installLocation = registryKey?.GetValue(_installLocationValue) as string;
                     baseKey.Close();
-                    success = true;
+                    success = registryKey != null;
                 }
             }
 
@@ -121,7 +121,7 @@ namespace DrareDor.SubSpace
 
             _logger.Trace("output:" + output);
 
-            _responseModel = JsonConvert.DeserializeObject<LauncherResponseModel>(output);
+            _responseModel = JsonConvert.DeserializeObject<LauncherResponseModel?>(output) ?? default;
 
             return _responseModel.Url;
         }

@@ -106,18 +106,18 @@ namespace DrareDor.Views
                     _logger.Error(ex, "NotifyUserForOtp exception");
                 }
 
+                // A cancel during the notify call ends the flow here, with no fallback shown.
+                if (tokenSource?.IsCancellationRequested ?? false)
+                {
+                    _logger.Info("Ble_Load task cancelled");
+                    return;
+                }
+
                 // If the phone was not alerted, fall back to manual code entry.
                 if (!notified)
                 {
                     var usr = ParentForm as User;
                     usr?.RaiseScriptEvent(MessageType.ShowOtp, "");
-                    return;
-                }
-
-                // A cancel during the notify call ends the flow here, with no fallback shown.
-                if (tokenSource?.IsCancellationRequested ?? false)
-                {
-                    _logger.Info("Ble_Load task cancelled");
                     return;
                 }
 

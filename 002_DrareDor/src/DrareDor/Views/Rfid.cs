@@ -101,8 +101,8 @@ namespace DrareDor.Views
                 bool success = false;
                 string userId = string.Empty;
                 string samlAssertion = string.Empty;
-                // An empty read from a timeout or cancel leaves success false, so the Fail branch
-                // runs.
+                // An empty read from a timeout leaves success false, so the Fail branch runs; after
+                // Cancel or the switch to passcode entry, no Fail follows.
                 if (!string.IsNullOrEmpty(cardData))
                 {
                     // Only the verify path yields a SAML assertion; the lookup path leaves it
@@ -140,7 +140,7 @@ namespace DrareDor.Views
                 {
                     userFrm.RaiseStatusEvent(new SdkEventArgs { EventType = SdkEventType.Success, UserId = userId, SAMLToken = samlAssertion });
                 }
-                else
+                else if (!_cancelled)
                 {
                     var message = "Badge Authentication Failed.";
                     this.InvokeIfRequired(() => label1.Text = message);
