@@ -32,6 +32,11 @@ namespace Security.Tests
             Assert.Equal("app-key", loaded.ApplicationKey);
             Assert.Equal("https://auth-acme.example.test", loaded.ServerUrl);
             Assert.Equal(5u, ConfigHelper.GetRetryCount());
+
+            // A settings file that cannot be written is not reported as saved.
+            File.Delete(SettingsFile);
+            Directory.CreateDirectory(SettingsFile);
+            Assert.False(ConfigHelper.SaveConfig(config));
         }
 
         [Fact]

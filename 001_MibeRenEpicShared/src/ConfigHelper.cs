@@ -225,6 +225,7 @@ namespace MibeRen.Epic.Shared
 
         private static bool SaveConfigToFile(ConfigModel config)
         {
+            bool saved = false;
 
             try
             {
@@ -239,6 +240,7 @@ namespace MibeRen.Epic.Shared
                 string serializedConfig = JsonConvert.SerializeObject(config);
 
                 File.WriteAllText(filePath, serializedConfig);
+                saved = true;
             }
             catch (System.Exception e)
             {
@@ -250,8 +252,8 @@ namespace MibeRen.Epic.Shared
             _logger.Info("Saving dynamic client id:" + config.DynamicClientId);
             SaveClientIdToRegistry(config.DynamicClientId);
 
-            // Always returns true; a failed file or registry write is only visible in the log.
-            return true;
+            // True once the file is written; a failed registry write is only visible in the log.
+            return saved;
         }
 
         public static bool SaveConfig(ConfigModel config)

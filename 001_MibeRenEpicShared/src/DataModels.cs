@@ -48,8 +48,7 @@ namespace MibeRen.Epic.Shared
                 AppVersion = certifyAppVersion;
                 // An empty or missing name falls back to the local machine, and DeviceID always
                 // mirrors whatever MachineName ends up as.
-                MachineName = String.IsNullOrEmpty(machineName) ? Environment.MachineName : machineName;
-                DeviceID = MachineName;
+                DeviceID = MachineName = String.IsNullOrEmpty(machineName) ? Environment.MachineName : machineName;
                 AD_Domain = String.IsNullOrEmpty(domainName) ? Environment.UserDomainName : domainName;
                 // The IP address is taken from the local host every time the struct is built,
                 // including on deserialization.
