@@ -121,7 +121,8 @@ namespace DrareDor.Config
                 // nothing is created or saved.
                 if (configModel?.IsValid() == true)
                 {
-                    if (string.IsNullOrEmpty(configModel.AppCertificate))
+                    // A missing or expired certificate is replaced by a new one.
+                    if (string.IsNullOrEmpty(configModel.AppCertificate) || CertificateManager.HasCertificateExpired(configModel.AppCertificate))
                     {
                         configModel.AppCertificate = InstallHelper.CreateAppCertificate();
                         // A new certificate means the old client registration no longer matches
@@ -163,7 +164,7 @@ namespace DrareDor.Config
         private static void WriteLog(string message)
         {
             // Writing to the event log requires the "DrareDor" source to exist on the machine.
-            var log = new EventLog { Source = "DrareDor" };
+            using var log = new EventLog { Source = "DrareDor" };
             log.WriteEntry(message, EventLogEntryType.Error);
             Trace.TraceWarning(message);
         }

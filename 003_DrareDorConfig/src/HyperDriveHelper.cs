@@ -51,6 +51,7 @@ namespace DrareDor.Config
                 {
                     var subKey = hive.OpenSubKey(_installLocationKey);
                     _installLocation = subKey?.GetValue(_installLocationValue) as string;
+                    subKey?.Close();
                     hive.Close();
                     result = true;
                 }
@@ -95,6 +96,9 @@ namespace DrareDor.Config
                 _logger.Trace("args:" + arguments);
                 startInfo.Arguments = arguments;
                 _process = Process.Start(startInfo);
+                // Standard error is drained in the background, so the launcher never blocks on it
+                // while standard output is read.
+                _process.BeginErrorReadLine();
                 _logger.Trace("Started the process");
                 return true;
             }
@@ -153,6 +157,7 @@ namespace DrareDor.Config
                 _process.WaitForExit();
                 var finalStatus = $"exit code:{_process.ExitCode}";
                 _logger.Trace(finalStatus);
+                _process.Dispose();
             }
         }
     }

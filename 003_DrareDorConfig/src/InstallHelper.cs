@@ -80,7 +80,13 @@ namespace DrareDor.Config
                         // just the one launched above.
                         if (runningProcess.ProcessName.ToLower().Contains("Hyperdrive".ToLower()))
                         {
-                            NativeMethods.KillProcess(runningProcess.Handle);
+                            // A process whose handle cannot be opened is skipped, not the rest.
+                            try
+                            {
+                                NativeMethods.KillProcess(runningProcess.Handle);
+                            }
+                            catch (Exception)
+                            { }
                         }
                     }
                 }
@@ -93,8 +99,8 @@ namespace DrareDor.Config
 
         private static void WriteLog(string message)
         {
-            var log = new EventLog { Source = "DrareDor" };
-            log.WriteEntry(message, EventLogEntryType.Error);
+            using var log = new EventLog { Source = "DrareDor" };
+            log.WriteEntry(message, EventLogEntryType.Information);
             Trace.TraceWarning(message);
         }
     }
