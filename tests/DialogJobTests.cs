@@ -71,13 +71,23 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void ALockedAccountKeepsItsMessage()
+        public void ServerErrorsEndInTheirMessage()
         {
             var dialog = new DialogDriver("carol", "41");
             var message = dialog.View<Messages>();
             Assert.Equal(Resources.AccountLocked, message.Message);
             DialogDriver.Click(message, "btnSubmit");
             Assert.Equal("1\aError Occured: " + Resources.AccountLocked, dialog.Result().error);
+
+            // The server goes away while the PIN is typed.
+            dialog = new DialogDriver("bob", "41");
+            var view = dialog.View<Otp>();
+            _env.Server.Dispose();
+            Submit(view, "5678");
+            message = dialog.View<Messages>();
+            Assert.Equal(Resources.WebserverError, message.Message);
+            DialogDriver.Click(message, "btnSubmit");
+            Assert.Equal("1\aError Occured: " + Resources.WebserverError, dialog.Result().error);
         }
 
         [Fact]

@@ -89,7 +89,7 @@ namespace MibeRen.Epic.Shared
 
     /// <summary>
     /// 8 bytes, then the base64 assertion as NUL-terminated ANSI; the user name follows at
-    /// header + UserNameSize + 1, NUL-terminated.
+    /// header + SamlAssertionSize + 1, NUL-terminated.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct LogonResponsePacket

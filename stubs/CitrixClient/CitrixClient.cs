@@ -190,7 +190,7 @@ namespace CitrixClient
             if (!_agent.AuthenticateEpic(audience, out var user, out var assertion))
                 return Bytes(new LogonResponsePacket());
             var text = Encoding.ASCII.GetBytes(assertion + "\0" + user + "\0");
-            return Bytes(new LogonResponsePacket { SamlAssertionSize = (uint)assertion.Length, UserNameSize = (uint)assertion.Length }, text);
+            return Bytes(new LogonResponsePacket { SamlAssertionSize = (uint)assertion.Length, UserNameSize = (uint)user.Length }, text);
         }
 
         private byte[] WorkstationState()

@@ -25,7 +25,7 @@ namespace DrareDor
                     data = (await _api.CaptureRFIDAsync());
                     // A null or empty capture counts as a failed read.
                     success = !string.IsNullOrEmpty(data);
-                    _logger.Trace($"GetRfidData - { data }");
+                    _logger.Trace($"GetRfidData - { success }");
                 });
             }
             return (success, data);
@@ -33,13 +33,13 @@ namespace DrareDor
 
         public bool IsDeviceConnected()
         {
-            return ContextHelper.JoinableTaskFactory.Run(async () => { return await _api?.RFIDConnectedAsync(); });
+            return ContextHelper.JoinableTaskFactory.Run(async () => { return _api != null && await _api.RFIDConnectedAsync(); });
         }
 
         public bool EnableTapToLogoff(bool enable)
         {
 
-            return ContextHelper.JoinableTaskFactory.Run(async () => { return await _api?.EnableTapToLogoffAsync(enable); });
+            return ContextHelper.JoinableTaskFactory.Run(async () => { return _api != null && await _api.EnableTapToLogoffAsync(enable); });
         }
         #region IDisposable Support
         protected virtual void Dispose(bool disposing) { }

@@ -408,6 +408,7 @@ namespace DrareDor
             catch (Exception e)
             {
                 _logger.Warn(e);
+                ShowMessage(Resources.WebserverError);
             }
         }
 

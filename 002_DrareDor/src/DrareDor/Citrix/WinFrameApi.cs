@@ -87,7 +87,14 @@ namespace DrareDor.Citrix
             Marshal.StructureToPtr(value, ptr, true);
             var s = string.Format("Write<T> value, size: {0}", structSize);
             _log.Trace(s);
-            Write(ptr, structSize);
+            try
+            {
+                Write(ptr, structSize);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(ptr);
+            }
         }
 
         //  size = 4 + buffer.Length -> type size + size
@@ -127,7 +134,14 @@ namespace DrareDor.Citrix
             int size = (count - offset);
             IntPtr ptr = Marshal.AllocHGlobal(size);
             Marshal.Copy(buffer, offset, ptr, size);
-            Write(ptr, size);
+            try
+            {
+                Write(ptr, size);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(ptr);
+            }
         }
 
         public void Write(IntPtr ptr, int size)

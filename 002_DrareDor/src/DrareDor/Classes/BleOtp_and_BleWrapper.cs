@@ -106,8 +106,12 @@ namespace DrareDor.Classes
 				{
 					var logMessage = $"AdvertisementStatusChanged {e.Status}";
 					_logger.Trace(logMessage);
+					// An advertising error ends the wait; no code can arrive.
 					if (e.Error != BluetoothError.Success)
-						throw new ApplicationException($"AdvertisementStatusChanged Error {e.Error}");
+					{
+						_logger.Warn($"AdvertisementStatusChanged Error {e.Error}");
+						Cancel();
+					}
 				};
 				var gattCharacteristic = await CreateCharacteristicAsync(_gattServiceProvider);
 

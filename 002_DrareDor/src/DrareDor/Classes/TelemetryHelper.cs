@@ -9,6 +9,7 @@ namespace DrareDor.Classes
     public sealed class TelemetryHelper : IDisposable
     {
         public TelemetryClient TelemetryClient { get; }
+        private readonly TelemetryConfiguration _telemetryConfiguration;
 
         /// <summary>
         /// Each instance builds its own configuration instead of using the shared active one.
@@ -18,6 +19,7 @@ namespace DrareDor.Classes
             TelemetryConfiguration telemetryConfiguration = TelemetryConfiguration.CreateDefault();
             telemetryConfiguration.ConnectionString = "InstrumentationKey=00000000-0000-0000-0000-000000000000;IngestionEndpoint=https://eastus-6.in.applicationinsights.azure.com/;LiveEndpoint=https://eastus.livediagnostics.monitor.azure.com/";
             TelemetryClient = new TelemetryClient(telemetryConfiguration);
+            _telemetryConfiguration = telemetryConfiguration;
         }
 
         /// <summary>
@@ -52,6 +54,7 @@ namespace DrareDor.Classes
             {
                 await Task.Delay(200);
             });
+            _telemetryConfiguration.Dispose();
         }
     }
 }

@@ -720,7 +720,7 @@ namespace DrareDor.LogonContext
                 else if (isOpen)
                 {
                     _logger.Info("performing citrix 2fa");
-                    (loggedOnUser, samlAssertion) = CitrixTwoFactorAuthenticate(userName, samlAudience, false);
+                    (loggedOnUser, samlAssertion) = CitrixTwoFactorAuthenticate(userName, samlAudience, reAuth);
                 }
                 else if (lastError != 2250 || AppState.LegacyVersion)
                 {

@@ -324,8 +324,8 @@ namespace DrareDor.SubSpace
         /// <summary>
         /// Expects the fixed-size read buffer from ReadFromCitrix. The assertion starts right after
         /// the header and ends at the first zero byte or at the buffer end. The user name is read
-        /// from header + UserNameSize + 1, and only when that offset lands inside the 4996-byte
-        /// buffer. If SamlAssertionSize is 0, both strings come back empty.
+        /// from header + SamlAssertionSize + 1, and only when that offset lands inside the
+        /// 4996-byte buffer. If SamlAssertionSize is 0, both strings come back empty.
         /// </summary>
         private static (string, string) ReadLogonResponseFromCitrix(IntPtr receiveBuffer)
         {
@@ -341,9 +341,9 @@ namespace DrareDor.SubSpace
                 IntPtr offset = receiveBuffer;
                 offset = offset + headerSize;
                 _samlAssertion = PtrToStringAnsiBounded(offset, receiveBufferSize - headerSize);
-                // Computed as long so a large UserNameSize from the client cannot wrap the int
+                // Computed as long so a large SamlAssertionSize from the client cannot wrap the int
                 // before the range check.
-                long userNameOffset = (long)headerSize + (long)logonResponse.UserNameSize + 1;
+                long userNameOffset = (long)headerSize + (long)logonResponse.SamlAssertionSize + 1;
                 if (userNameOffset >= headerSize && userNameOffset < receiveBufferSize)
                 {
                     offset = receiveBuffer + (int)userNameOffset;
@@ -384,7 +384,9 @@ namespace DrareDor.SubSpace
                 (bool transactready, IntPtr response) = TransactWithCitrix(requestBuffer, buffersize, "CFYAUTH");
                 if (transactready && response != IntPtr.Zero)
                 {
-                    return ReadLogonResponseFromCitrix(response);
+                    var logon = ReadLogonResponseFromCitrix(response);
+                    FreeMem(response);
+                    return logon;
                 }
             }
             
@@ -399,8 +401,9 @@ namespace DrareDor.SubSpace
             {
                 UnlockResponsePacket status = Marshal.PtrToStructure<UnlockResponsePacket>(responseBuffer);
                 FreeMem(responseBuffer);
-                // Status is checked against UNAUTHORIZED and WORKSTATION_LOCKED only.
-                result = (status.Status == (int)WorkStationLockStates.UNAUTHORIZED) || (status.Status == (int)WorkStationLockStates.WORKSTATION_LOCKED);
+                // Status is checked against UNAUTHORIZED and WORKSTATION_LOCKED only; any other
+                // status counts as unlocked.
+                result = !((status.Status == (int)WorkStationLockStates.UNAUTHORIZED) || (status.Status == (int)WorkStationLockStates.WORKSTATION_LOCKED));
             }
             return result;
         }
@@ -982,6 +985,7 @@ namespace DrareDor.SubSpace
                 (bool status, IntPtr responseBuffer) = TransactWithCitrix(requestBuffer, buffersize, "CFYAUTH");
                 if (status && responseBuffer != IntPtr.Zero)
                 {
+                    FreeMem(responseBuffer);
                     return true;
                 }
             }

@@ -97,6 +97,9 @@ namespace DrareDor.SubSpace
             psi.Arguments = args;
 
             _process = Process.Start(psi);
+            // Standard error is drained in the background, so the launcher never blocks on it
+            // while standard output is read.
+            _process?.BeginErrorReadLine();
             _logger.Trace("Started the process");
 
             // Always returns true; a failure to start shows up as an exception, or as a null

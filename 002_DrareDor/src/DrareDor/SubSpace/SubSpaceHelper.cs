@@ -562,12 +562,12 @@ namespace DrareDor.SubSpace
                         _logger.Trace("WaitForStateChanged in unhandled case");
                     }
                     // The delay uses the cancellation token, so Terminate ends the wait early; the
-                    // cancelled delay throws inside Run.
+                    // cancelled delay throws inside Run, and CatchError lets the loop end normally.
                     var delay = AppState.LegacyVersion ? 5000 : 1000;
-                    ContextHelper.JoinableTaskFactory.Run(async () =>
+                    ErrorHandler.CatchError(() => ContextHelper.JoinableTaskFactory.Run(async () =>
                     {
                         await Task.Delay(delay, _cancellationTokenSource.Token);
-                    });
+                    }));
                 }
             }
             _logger.Trace("WaitForStateChanged exit");

@@ -87,9 +87,9 @@ namespace Miberen.SDK
                 // The handler is read once when the stream opens. A handler assigned later is not
                 // called, and if none is set the loop never runs.
                 var handler = GuideMessage;
-                // Reading stops at the end of the stream or at the first empty line. Lines that do
-                // not parse as a GuideMessage are skipped.
-                while (!string.IsNullOrEmpty(msg = await reader.ReadLineAsync()) && handler != null)
+                // Reading stops at the end of the stream, at the first empty line or once the
+                // capture has ended. Lines that do not parse as a GuideMessage are skipped.
+                while (!sseToken.IsCancellationRequested && !string.IsNullOrEmpty(msg = await reader.ReadLineAsync()) && handler != null)
                 {
                     if (Enum.TryParse<GuideMessage>(msg, out var message))
                        handler.Invoke(this, new GuideMessageEventArgs(message));
