@@ -87,6 +87,7 @@ namespace DrareDor
                 // meanwhile.
                 AppState.FingerPrintOpInProgress = true;
                 _cancelled = false;
+                _captureCompleteEvent?.Dispose();
                 _captureCompleteEvent = new EventWaitHandle(false, EventResetMode.ManualReset);
 
                 // Both keys come from the caller's settings; a null settings object passes null
@@ -228,6 +229,8 @@ namespace DrareDor
 
         protected virtual void Dispose(bool disposing)
         {
+            if (disposing)
+                _captureCompleteEvent?.Dispose();
         }
 
         /// <summary>

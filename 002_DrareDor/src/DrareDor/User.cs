@@ -98,6 +98,7 @@ namespace DrareDor
 
         protected override void OnLoad(EventArgs e)
         {
+            base.OnLoad(e);
             // Without a proxy the form shows only its designer layout, and no timer, events or
             // server call are set up.
             if (Proxy == null)

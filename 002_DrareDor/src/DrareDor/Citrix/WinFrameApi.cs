@@ -131,7 +131,7 @@ namespace DrareDor.Citrix
 
         public void Write(byte[] buffer, int offset, int count)
         {
-            int size = (count - offset);
+            int size = count;
             IntPtr ptr = Marshal.AllocHGlobal(size);
             Marshal.Copy(buffer, offset, ptr, size);
             try

@@ -117,7 +117,7 @@ namespace DrareDor.Classes
 
 				gattCharacteristic.WriteRequested += async (sender, args) =>
 				{
-					var logMessage = "WriteRequested() SessionStatus: {args.Session.SessionStatus}";
+					var logMessage = $"WriteRequested() SessionStatus: {args.Session.SessionStatus}";
 					_logger.Trace(logMessage);
 					try
 					{

@@ -571,12 +571,12 @@ namespace DrareDor.Classes
                     AppState.SetWorkFlowHandler(this);
                     try
                     {
-                        // Keeps a background task blocked until the AppState token is cancelled;
-                        // exceptions inside it do not reach the catch.
+                        // Keeps a background task pending, without holding a thread, until the
+                        // AppState token is cancelled; exceptions inside it do not reach the catch.
                         Task.Run(() =>
                         {
                             var mytask = Task.Delay(-1, AppState.CancellationTokenSource.Token);
-                            mytask.Wait();
+                            return mytask;
                         });
                     }
                     catch (Exception ex)

@@ -135,6 +135,7 @@ namespace DrareDor.SubSpace
             if (!mutex.WaitOne(1000))
             {
                 _logger.Trace("TransactWithCitrix failed to acquire mutex");
+                FreeMem(requestBuffer);
                 return (result, responseBuffer);
             }
             
@@ -256,6 +257,7 @@ namespace DrareDor.SubSpace
                 offset = offset + Marshal.SizeOf(requestPacket);
 
                 Marshal.Copy(aud, 0, offset, aud.Length);
+                Marshal.WriteByte(offset, aud.Length, 0);
             }
             return (buffersize, buffer);
         }
@@ -302,6 +304,7 @@ namespace DrareDor.SubSpace
                 offset = offset + Marshal.SizeOf(requestPacket);
 
                 Marshal.Copy(aud, 0, offset, aud.Length);
+                Marshal.WriteByte(offset, aud.Length, 0);
             }
             byte[] eggs = new byte[buffersize];
             Marshal.Copy(buffer, eggs, 0, buffersize);
@@ -495,9 +498,9 @@ namespace DrareDor.SubSpace
         }
 
         /// <summary>
-        /// Always allocates a 4996-byte buffer and returns it, even on failure, so the caller owns
-        /// it. Zero-filling first means strings in a short response stay null-terminated within the
-        /// buffer.
+        /// Allocates a 4996-byte buffer and returns it once a read succeeds, so the caller owns it;
+        /// a failed read frees it and gives zero. Zero-filling first means strings in a short
+        /// response stay null-terminated within the buffer.
         /// </summary>
         private static (bool, IntPtr) ReadFromCitrix(IntPtr channelHandle)
         {
@@ -533,6 +536,9 @@ namespace DrareDor.SubSpace
             // transaction reopens it instead of reusing a dead handle.
             if (!result)
             {
+                // Nothing was read, so the buffer is freed here and no reply is handed on.
+                FreeMem(buffer);
+                buffer = IntPtr.Zero;
                 CloseVirtualChannel(channelHandle);
                 if(channelHandle == _authChannel)
                 {
@@ -656,7 +662,7 @@ namespace DrareDor.SubSpace
                 }
                 else
                 {
-                    JoinableTaskFactory.RunAsync(async () =>
+                    JoinableTaskFactory.Run(async () =>
                     {
                         await System.Threading.Tasks.Task.Delay(50);
                     });
@@ -762,7 +768,7 @@ namespace DrareDor.SubSpace
                     break;
                 else
                 {
-                    JoinableTaskFactory.RunAsync(async () =>
+                    JoinableTaskFactory.Run(async () =>
                     {
                         await System.Threading.Tasks.Task.Delay(1000);
                     });
@@ -787,7 +793,7 @@ namespace DrareDor.SubSpace
                     break;
                 else
                 {
-                    JoinableTaskFactory.RunAsync(async () =>
+                    JoinableTaskFactory.Run(async () =>
                     {
                         await System.Threading.Tasks.Task.Delay(1000);
                     });
@@ -1007,7 +1013,7 @@ namespace DrareDor.SubSpace
                     break;
                 else
                 {
-                    JoinableTaskFactory.RunAsync(async () =>
+                    JoinableTaskFactory.Run(async () =>
                     {
                         await System.Threading.Tasks.Task.Delay(1000);
                     });

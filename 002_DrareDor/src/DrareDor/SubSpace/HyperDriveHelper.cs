@@ -59,6 +59,7 @@ namespace DrareDor.SubSpace
                 {
                     var registryKey = baseKey.OpenSubKey(_installLocationKey);
                     _installLocation = registryKey?.GetValue(_installLocationValue) as string;
+                    registryKey?.Close();
                     baseKey.Close();
                     success = registryKey != null;
                 }
@@ -148,6 +149,7 @@ namespace DrareDor.SubSpace
 
                 var message = string.Format("exit code:{0}", _process.ExitCode);
                 _logger.Trace(message);
+                _process.Dispose();
             }
         }
 

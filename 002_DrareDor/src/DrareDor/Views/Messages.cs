@@ -70,7 +70,7 @@ namespace DrareDor.Views
             this.tableLayoutPanel1.ColumnCount = 1;
             this.tableLayoutPanel1.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
             this.tableLayoutPanel1.Controls.Add(this.info, 0, 0);
-            this.tableLayoutPanel1.Controls.Add(this.btnSubmit, 1, 1);
+            this.tableLayoutPanel1.Controls.Add(this.btnSubmit, 0, 1);
             this.tableLayoutPanel1.Dock = DockStyle.Fill;
             this.tableLayoutPanel1.Location = new Point(0, 0);
             this.tableLayoutPanel1.Margin = new Padding(0);

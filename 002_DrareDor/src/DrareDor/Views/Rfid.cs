@@ -44,6 +44,9 @@ namespace DrareDor.Views
 
         protected override void OnLoad(EventArgs e)
         {
+            // The flag is cleared before the pool thread starts, so a cancel that comes once the
+            // control has loaded is kept.
+            _cancelled = false;
             // Capture runs on a pool thread, so label updates go through InvokeIfRequired.
             Task.Run(() => CaptureRFIDAsync());
         }
@@ -52,10 +55,6 @@ namespace DrareDor.Views
         {
             var status = false;
             var rfid = string.Empty;
-
-            // Clearing the flag here means a cancel set before this point is lost; only a cancel
-            // that comes later stops the loop.
-            _cancelled = false;
 
             var controller = WorkStationController.GetController();
 
