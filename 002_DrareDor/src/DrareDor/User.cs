@@ -601,6 +601,9 @@ namespace DrareDor
                 if (idleTimer != null)
                     idleTimer.Elapsed -= Timer_Tick;
                 idleTimer?.Dispose();
+                // The first view switch takes the designer panel off the form, so it is
+                // released here.
+                userPanel?.Dispose();
             }
             // api is cleared even when disposing is false, which runs on the finalizer path.
             api = null;
