@@ -40,6 +40,17 @@ namespace Security.Tests
             DialogDriver.Click(view, "btnSubmit");
         }
 
+        /// <summary>
+        /// Waits for the dialog's message, checks its text, presses OK and gives the answer.
+        /// </summary>
+        static (System.Collections.Generic.Dictionary<string, string> response, bool failed, string error) Acknowledge(DialogDriver dialog, string text)
+        {
+            var message = dialog.View<Messages>();
+            Assert.Equal(text, message.Message);
+            DialogDriver.Click(message, "btnSubmit");
+            return dialog.Result();
+        }
+
         [Fact]
         public void PinEntry()
         {
@@ -62,10 +73,7 @@ namespace Security.Tests
                 DialogDriver.Until(() => DialogDriver.Text(view, "info") == expected ? expected : null);
             }
             Submit(view, "0000");
-            var message = dialog.View<Messages>();
-            Assert.Equal(Resources.MaxRetries, message.Message);
-            DialogDriver.Click(message, "btnSubmit");
-            var result = dialog.Result();
+            var result = Acknowledge(dialog, Resources.MaxRetries);
             Assert.True(result.failed);
             Assert.Equal("1\aError Occured: " + Resources.MaxRetries, result.error);
         }
@@ -74,20 +82,14 @@ namespace Security.Tests
         public void ServerErrorsEndInTheirMessage()
         {
             var dialog = new DialogDriver("carol", "41");
-            var message = dialog.View<Messages>();
-            Assert.Equal(Resources.AccountLocked, message.Message);
-            DialogDriver.Click(message, "btnSubmit");
-            Assert.Equal("1\aError Occured: " + Resources.AccountLocked, dialog.Result().error);
+            Assert.Equal("1\aError Occured: " + Resources.AccountLocked, Acknowledge(dialog, Resources.AccountLocked).error);
 
             // The server goes away while the PIN is typed.
             dialog = new DialogDriver("bob", "41");
             var view = dialog.View<Otp>();
             _env.Server.Dispose();
             Submit(view, "5678");
-            message = dialog.View<Messages>();
-            Assert.Equal(Resources.WebserverError, message.Message);
-            DialogDriver.Click(message, "btnSubmit");
-            Assert.Equal("1\aError Occured: " + Resources.WebserverError, dialog.Result().error);
+            Assert.Equal("1\aError Occured: " + Resources.WebserverError, Acknowledge(dialog, Resources.WebserverError).error);
         }
 
         [Fact]
@@ -142,20 +144,14 @@ namespace Security.Tests
             Environment.SetEnvironmentVariable("STUB_FINGER_READER", "HID");
             Environment.SetEnvironmentVariable("STUB_FINGER_SAMPLE", other);
             var dialog = new DialogDriver("alice", "41");
-            var message = dialog.View<Messages>();
-            Assert.Equal(Resources.MaxRetries, message.Message);
-            DialogDriver.Click(message, "btnSubmit");
-            Assert.True(dialog.Result().failed);
+            Assert.True(Acknowledge(dialog, Resources.MaxRetries).failed);
 
             // The configured reader is not the one plugged in.
             var config = ConfigHelper.LoadConfig();
             config.DeviceType = "Goodix";
             ConfigHelper.SaveConfig(config);
             dialog = new DialogDriver("alice", "41");
-            message = dialog.View<Messages>();
-            Assert.Equal(Resources.NoDevice, message.Message);
-            DialogDriver.Click(message, "btnSubmit");
-            Assert.Equal("4\a" + Resources.NoDevice, dialog.Result().error);
+            Assert.Equal("4\a" + Resources.NoDevice, Acknowledge(dialog, Resources.NoDevice).error);
         }
 
         [Fact]
