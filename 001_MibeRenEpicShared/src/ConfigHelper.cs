@@ -66,7 +66,7 @@ namespace MibeRen.Epic.Shared
             }
             catch (System.Exception e)
             {
-                _logger.Error(e, "Exception in NotExistsMibeRenKey");
+                _logger.Error(e, "Exception in ExistsMibeRenKey");
             }
 
             return false;
@@ -150,7 +150,7 @@ namespace MibeRen.Epic.Shared
             }
             catch (System.Exception e)
             {
-                _logger.Error(e, "Exception in GetDyanmicClientId");
+                _logger.Error(e, "Exception in GetDynamicClientId");
             }
 
             return string.Empty;
@@ -265,7 +265,7 @@ namespace MibeRen.Epic.Shared
         {
             var config = LoadConfig();
             // Enforces a minimum of three retries: a configured 0, 1 or 2 becomes 3.
-            return config.MaxRetries < 3 ? (uint)3 : config.MaxRetries;
+            return config.MaxRetries < 3 ? 3 : config.MaxRetries;
         }
 
 

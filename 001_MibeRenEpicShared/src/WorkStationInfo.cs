@@ -19,7 +19,7 @@ namespace MibeRen.Epic.Shared
         public bool ReAuthUponTimeout { get; set; }
 
         public WorkStationInfo(WorkStationLockStates state, SessionEndBehavior sessionEndAction, string userName, string domain, string timestamp, string dnsDomain,
-            bool diagnosticsEnabled, int epoch = 0, int version = AuthenticationPackages.Default, bool reAuthUponTimeout = false)
+            bool diagnosticsEnabled, int epoch = 0, int version = WorkStationInfoVersion.Default, bool reAuthUponTimeout = false)
         {
             State = state;
             SessionEndAction = sessionEndAction;
@@ -37,7 +37,7 @@ namespace MibeRen.Epic.Shared
     /// <summary>
     /// The version a WorkStationInfo carries when nothing older is in play.
     /// </summary>
-    public static class AuthenticationPackages
+    public static class WorkStationInfoVersion
     {
         public const int Default = 2;
     }

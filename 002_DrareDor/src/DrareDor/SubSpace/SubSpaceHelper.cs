@@ -588,7 +588,7 @@ namespace DrareDor.SubSpace
             _logger.Info(string.Format("SystemEvents_SessionSwitch: reason:{0}", args.Reason));
             // This fallback state is used only when no LocalStateManager instance exists.
             WorkStationInfo curState = new WorkStationInfo(WorkStationLockStates.Unknown, SessionEndBehavior.None, "", "", "", "",
-                                                        false, 0, AuthenticationPackages.Default, false);
+                                                        false, 0, WorkStationInfoVersion.Default, false);
             curState = LocalStateManager.GetInstance()?.GetState() ?? curState;
             // On a remote disconnect the stored user name is cleared, so the next poll that sees a
             // user treats it as a change of identity.
