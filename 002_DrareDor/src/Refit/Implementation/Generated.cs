@@ -15,7 +15,7 @@ namespace Refit.Implementation
     /// </summary>
     [ExcludeFromCodeCoverage]
     [DebuggerNonUserCode]
-    [global::ObreLix.Preserve]
+    [global::RefitInternalGenerated.Preserve]
     [Obfuscation(Exclude = true)]
     [EditorBrowsable(EditorBrowsableState.Never)]
     internal static class Generated
@@ -27,7 +27,7 @@ namespace Refit.Implementation
         /// </summary>
         [ExcludeFromCodeCoverage]
         [DebuggerNonUserCode]
-        [global::ObreLix.Preserve]
+        [global::RefitInternalGenerated.Preserve]
         [Obfuscation(Exclude = true)]
         [EditorBrowsable(EditorBrowsableState.Never)]
         class MiberenSDKIMiberenApi : global::Miberen.SDK.IMiberenApi

@@ -1,4 +1,4 @@
-namespace ObreLix
+namespace RefitInternalGenerated
 {
     /// <summary>
     /// Marks members that a linker or trimmer must keep even when nothing in the code refers to
