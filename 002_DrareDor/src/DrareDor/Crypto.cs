@@ -126,8 +126,7 @@ namespace DrareDor {
         //need to strip out the first 8 bytes and replace them with the uncompressed EC indicator of 0x04, a compression scheme of sorts.
         /// </summary>
         public string OwnKey() {
-            string str = Convert.ToBase64String(this.PublicKey);
-            return str;
+            return Convert.ToBase64String(this.PublicKey);
         }
 
     }

@@ -199,7 +199,7 @@ namespace DrareDor
                 // _configModel.
                 ConfigModel configModel = ConfigHelper.LoadConfig();
                 if (action == AuthenticationAction.Search) {
-                    SubspaceHelper.StartSubspacHandler(EpicContext, configModel);
+                    SubspaceHelper.StartSubspaceHandler(EpicContext, configModel);
                     // Returning here still runs the finally block, so request latency and the
                     // trace are recorded.
                     return _workflowHandlers.HandleSearchAction(ref failed, ref errorMessage);
@@ -320,7 +320,7 @@ namespace DrareDor
         }
 
         private static void CancelRfidMonitoring() {
-            WorkStationController.GetController()?.CancelRfidMonitoring(); ;
+            WorkStationController.GetController()?.CancelRfidMonitoring();
         }
 
         void Epic.Core.Authentication.AuthenticationInterfaces.IAuthenticationNET.StopAction() {

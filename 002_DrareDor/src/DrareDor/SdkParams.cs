@@ -97,8 +97,7 @@ namespace DrareDor {
 
         public DeviceSettings ToDeviceSettings() {
             string jsonString = JsonConvert.SerializeObject(this);
-            DeviceSettings DeviceSettings = JsonConvert.DeserializeObject<DeviceSettings>(jsonString);
-            return DeviceSettings;
+            return JsonConvert.DeserializeObject<DeviceSettings>(jsonString);
         }
     }
 }

@@ -128,8 +128,7 @@ namespace DrareDor
 
             if (miberenSettings.DeviceType == "AutoSelect")
             {
-                deviceInfo = await OpenAutoSelectAsync(deviceSettings);
-                return deviceInfo;
+                return await OpenAutoSelectAsync(deviceSettings);
             }
 
             var device = Util.GetDeviceType(miberenSettings.DeviceType);

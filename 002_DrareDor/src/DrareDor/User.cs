@@ -562,7 +562,7 @@ namespace DrareDor
             Task.Run(() =>
             {
                 PageViewTelemetry pageView = new PageViewTelemetry { Name = userControl.Name, Timestamp = DateTime.UtcNow };
-                if ((userControl as Messages) is Messages messagesUserControl)
+                if (userControl is Messages messagesUserControl)
                 {
                     pageView.Properties["Message"] = messagesUserControl.Message;
                 }

@@ -178,13 +178,13 @@ namespace DrareDor.Citrix
         {
             _log.Trace("Read enter");
             CancellationTokenSource = new CancellationTokenSource();
-            IntPtr unplayed_buffer = Marshal.AllocHGlobal(MAX_DATA_SIZE);
+            IntPtr receiveBuffer = Marshal.AllocHGlobal(MAX_DATA_SIZE);
 
             try
             {
                 CancellationTokenSource.Token.ThrowIfCancellationRequested();
 
-                bool ret = Native.WFVirtualChannelRead(_channel, TIME_OUT, unplayed_buffer, MAX_DATA_SIZE, out UInt32 bytesRead);
+                bool ret = Native.WFVirtualChannelRead(_channel, TIME_OUT, receiveBuffer, MAX_DATA_SIZE, out UInt32 bytesRead);
                 if (!ret)
                 {
                     throw new ChannelException($"Read error {Marshal.GetLastWin32Error()}");
@@ -193,10 +193,10 @@ namespace DrareDor.Citrix
                 var s = string.Format("Read bytesRead {0}", bytesRead);
                 _log.Trace(s);
 
-                //根据unplayed_buffer重新换算实际包
+                //根据receiveBuffer重新换算实际包
                 //获取head
                 int structSize = Marshal.SizeOf(typeof(FpHead));
-                FpHead head = Marshal.PtrToStructure<FpHead>(unplayed_buffer);
+                FpHead head = Marshal.PtrToStructure<FpHead>(receiveBuffer);
                 Actions actions = (Actions)head.Action;
                 s = string.Format("Read header action: {0}, size: {1}", head.Action, head.Length);
                 _log.Trace(s);
@@ -217,7 +217,7 @@ namespace DrareDor.Citrix
                 //判断是否已经读完数据，数据包长度 > 4（Integer 类型头长度）+ head.Length(包头指定的长度) 继续读数据
                 while (bufPosition < head.Length + (uint)structSize)
                 {
-                    IntPtr ptr = IntPtr.Add(unplayed_buffer, (int)bufPosition);
+                    IntPtr ptr = IntPtr.Add(receiveBuffer, (int)bufPosition);
                     // Each further read lands at the current end and is capped at the space left,
                     // e.g. 131072 - 5000 once 5000 bytes are in.
                     ret = Native.WFVirtualChannelRead(_channel, TIME_OUT, ptr, MAX_DATA_SIZE - bufPosition, out bytesRead);
@@ -232,12 +232,12 @@ namespace DrareDor.Citrix
                 }
 
                 byte[] bytes = new byte[head.Length];
-                IntPtr oPtr = IntPtr.Add(unplayed_buffer, structSize);
+                IntPtr oPtr = IntPtr.Add(receiveBuffer, structSize);
                 Marshal.Copy(oPtr, bytes, 0, (int)head.Length);
                 var err = Encoding.UTF8.GetString(bytes);
                 // Action code 100 is handled as an error: its payload is decoded as UTF-8 only for
                 // the log, and the caller gets Error with no data.
-                if (head.Action == 100)
+                if (actions == Actions.Error)
                 {
                     s = "Read exit with error " + err;
                     _log.Trace(s);
@@ -257,7 +257,7 @@ namespace DrareDor.Citrix
             }
             finally
             {
-                Marshal.FreeHGlobal(unplayed_buffer);
+                Marshal.FreeHGlobal(receiveBuffer);
             }
             // Read never throws to the caller; read failures and invalid lengths all end here as
             // Error with an empty payload.

@@ -81,7 +81,7 @@ namespace DrareDor.Classes
                 {
                     // The workstation query may throw or give an empty name. Either way the domain
                     // from the host context is used instead.
-                    domain = LogonContext.LogonContextHelper.GetWorkStationState().Item2;// fetch domain name from query session
+                    domain = LogonContext.LogonContextHelper.GetWorkStationState().domain;// fetch domain name from query session
                 }
                 catch { }
 
@@ -184,7 +184,7 @@ namespace DrareDor.Classes
         /// The code and message are joined by the BEL character (0x07), so the host can split them.
         /// For example, code 5 with "x" gives "5\x07x".
         /// </summary>
-        internal static string FormatErrorMessage(AuthenticationCommon.AuthErrorCodes code,string message) => $"{(int)code}{(char)0x07}{message}";
+        internal static string FormatErrorMessage(AuthenticationCommon.AuthErrorCodes code,string message) => $"{(int)code}\a{message}";
 
         /// <summary>
         /// Success gives an empty string. Any event type not listed here also falls through to an

@@ -77,8 +77,8 @@ namespace DrareDor.Classes
                     {
                         // The token arrives base64-encoded; the host gets the decoded UTF-8 text.
                         // A malformed string throws FormatException, handled below.
-                        byte[] buffer1 = Convert.FromBase64String(samlToken);
-                        string responseToken = System.Text.Encoding.UTF8.GetString(buffer1);
+                        byte[] tokenBytes = Convert.FromBase64String(samlToken);
+                        string responseToken = System.Text.Encoding.UTF8.GetString(tokenBytes);
                         response.Add("SAMLToken", responseToken);
                     }
                     else
@@ -573,11 +573,7 @@ namespace DrareDor.Classes
                     {
                         // Keeps a background task pending, without holding a thread, until the
                         // AppState token is cancelled; exceptions inside it do not reach the catch.
-                        Task.Run(() =>
-                        {
-                            var mytask = Task.Delay(-1, AppState.CancellationTokenSource.Token);
-                            return mytask;
-                        });
+                        Task.Run(() => Task.Delay(-1, AppState.CancellationTokenSource.Token));
                     }
                     catch (Exception ex)
                     {
@@ -636,7 +632,7 @@ namespace DrareDor.Classes
 
                     // Character 0x7 in the message is replaced with '-' before it is written to
                     // the log.
-                    var info = $"{parameters}, failed:{failed}, errorMessage: {errorMessage.Replace((char)0x7, '-')}, exception: {stackTrace}";
+                    var info = $"{parameters}, failed:{failed}, errorMessage: {errorMessage.Replace('\a', '-')}, exception: {stackTrace}";
                     _logger.Trace(info);
                 }
                 catch

@@ -24,7 +24,7 @@ namespace DrareDor.Extensions
                 // Returns at once; the action runs later, so the caller must not rely on its
                 // effects and any exception surfaces on the UI thread, not here. Throws if the
                 // control handle has not been created or is disposed.
-                control.BeginInvoke((Delegate)action);
+                control.BeginInvoke(action);
             }
             else
             {

@@ -92,7 +92,7 @@ namespace DrareDor.LogonContext
             string dnsDomain = instance?.GetDnsDomain();
             var deviceInfo = DataModels.MakeDeviceInfo(Environment.MachineName, domain);
             var request = new EpicAuthenticationRequest(userName, samlAudience, Environment.MachineName, domain, dnsDomain, deviceInfo);
-            (userName, samlAssertion) = ContextHelper.JoinableTaskFactory.Run(() => AuthenticateAsync(request, url, config.ApplicationId, config.ApplicationKey, AppState.TraceId, config.ServerUrl, token)); ;
+            (userName, samlAssertion) = ContextHelper.JoinableTaskFactory.Run(() => AuthenticateAsync(request, url, config.ApplicationId, config.ApplicationKey, AppState.TraceId, config.ServerUrl, token));
             return (userName, samlAssertion);
         }
 
@@ -138,48 +138,48 @@ namespace DrareDor.LogonContext
         {
             // Packet layout: the fixed header, then the three UTF-16 strings back to back with no
             // terminators. The receiver splits them using the three length fields.
-            AuthRequestPacket s = default;
-            byte[] ss1 = Encoding.Unicode.GetBytes(param1);
-            byte[] ss2 = Encoding.Unicode.GetBytes(param2);
-            byte[] ss3 = Encoding.Unicode.GetBytes(param3);
+            AuthRequestPacket packet = default;
+            byte[] param1Bytes = Encoding.Unicode.GetBytes(param1);
+            byte[] param2Bytes = Encoding.Unicode.GetBytes(param2);
+            byte[] param3Bytes = Encoding.Unicode.GetBytes(param3);
 
             // Example: a header of 32 bytes plus "ab" (4 bytes) gives 36. PayloadSize counts the
             // header too, not just the strings.
-            buffersize = Marshal.SizeOf(s) + ss1.Length + ss2.Length + ss3.Length;
-            s.Command = command;
+            buffersize = Marshal.SizeOf(packet) + param1Bytes.Length + param2Bytes.Length + param3Bytes.Length;
+            packet.Command = command;
             // Constant the channel helper checks to recognise a request packet. Both ends have to
             // agree on it.
-            s.MagicNo = 20200804u;
-            s.PayloadSize = (uint)buffersize;
-            s.StringParam1Length = ss1.Length;
-            s.StringParam2Length = ss2.Length;
-            s.StringParam3Length = ss3.Length;
-            s.ReAuth = (byte)(reAuth ? 1 : 0);
+            packet.MagicNo = 20200804u;
+            packet.PayloadSize = (uint)buffersize;
+            packet.StringParam1Length = param1Bytes.Length;
+            packet.StringParam2Length = param2Bytes.Length;
+            packet.StringParam3Length = param3Bytes.Length;
+            packet.ReAuth = (byte)(reAuth ? 1 : 0);
             // The caller owns this buffer and frees it with FreeCoTaskMem. A zero return means
             // nothing was allocated.
             IntPtr ptr = Marshal.AllocCoTaskMem(buffersize);
 
             if (ptr != IntPtr.Zero)
             {
-                Marshal.StructureToPtr(s, ptr, false);
-                IntPtr ptrToStoreStings = IntPtr.Add(ptr, Marshal.SizeOf(s));
+                Marshal.StructureToPtr(packet, ptr, false);
+                IntPtr ptrToStoreStrings = IntPtr.Add(ptr, Marshal.SizeOf(packet));
                 // Empty strings are skipped, so the write pointer only advances past bytes that
                 // were actually copied.
                 if (param1.Length > 0)
                 {
-                    Marshal.Copy(ss1, 0, ptrToStoreStings, ss1.Length);
-                    ptrToStoreStings = IntPtr.Add(ptrToStoreStings, ss1.Length);
+                    Marshal.Copy(param1Bytes, 0, ptrToStoreStrings, param1Bytes.Length);
+                    ptrToStoreStrings = IntPtr.Add(ptrToStoreStrings, param1Bytes.Length);
                 }
 
                 if (param2.Length > 0)
                 {
-                    Marshal.Copy(ss2, 0, ptrToStoreStings, ss2.Length);
-                    ptrToStoreStings = IntPtr.Add(ptrToStoreStings, ss2.Length);
+                    Marshal.Copy(param2Bytes, 0, ptrToStoreStrings, param2Bytes.Length);
+                    ptrToStoreStrings = IntPtr.Add(ptrToStoreStrings, param2Bytes.Length);
                 }
 
                 if (param3.Length > 0)
                 {
-                    Marshal.Copy(ss3, 0, ptrToStoreStings, ss3.Length);
+                    Marshal.Copy(param3Bytes, 0, ptrToStoreStrings, param3Bytes.Length);
                 }
             }
 
@@ -202,8 +202,8 @@ namespace DrareDor.LogonContext
             // 1004.
             do
             {
-                int uintBytesToWrite = remainingBytes >= maxPassSize ? maxPassSize : remainingBytes;
-                (bWritten, bytesWritten) = WriteToChannel(channelHandle, bufPtr, (uint)uintBytesToWrite);
+                int bytesToWrite = remainingBytes >= maxPassSize ? maxPassSize : remainingBytes;
+                (bWritten, bytesWritten) = WriteToChannel(channelHandle, bufPtr, (uint)bytesToWrite);
                 // The first failed pass stops the write. Bytes already sent are not retracted.
                 if (!bWritten)
                 {
@@ -558,7 +558,7 @@ namespace DrareDor.LogonContext
 
             var deviceInfo = DataModels.MakeDeviceInfo(clientMachineName, domain);
             var request = new EpicAuthenticationRequest(userName, samlAudience, clientMachineName, domain, dnsDomain, deviceInfo);
-            (userName, samlAssertion) = ContextHelper.JoinableTaskFactory.Run(() => AuthenticateAsync(request, url, appId, appKey, AppState.TraceId, serverUrl, token)); ;
+            (userName, samlAssertion) = ContextHelper.JoinableTaskFactory.Run(() => AuthenticateAsync(request, url, appId, appKey, AppState.TraceId, serverUrl, token));
 
             return (userName, samlAssertion);
         }
@@ -685,7 +685,7 @@ namespace DrareDor.LogonContext
 
                     var deviceInfo = DataModels.MakeDeviceInfo(clientMachineName, domain);
                     var request = new EpicAuthenticationRequest(userName, samlAudience, clientMachineName, domain, dnsDomain, deviceInfo);
-                    (userName, samlAssertion) = ContextHelper.JoinableTaskFactory.Run(() => AuthenticateAsync(request, url, configModel.ApplicationId, configModel.ApplicationKey, AppState.TraceId, url, token)); ;
+                    (userName, samlAssertion) = ContextHelper.JoinableTaskFactory.Run(() => AuthenticateAsync(request, url, configModel.ApplicationId, configModel.ApplicationKey, AppState.TraceId, url, token));
 
                     return (userName, samlAssertion);
                 }

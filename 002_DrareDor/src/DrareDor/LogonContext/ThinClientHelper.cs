@@ -65,13 +65,13 @@ namespace DrareDor.LogonContext
         {
             try
             {
-                string ID = Environment.GetEnvironmentVariable("ViewClient_Client_ID");
-                if (string.IsNullOrEmpty(ID))
+                string clientId = Environment.GetEnvironmentVariable("ViewClient_Client_ID");
+                if (string.IsNullOrEmpty(clientId))
                 {
                     return false;
                 }
 
-                string info = "VMWare session " + ID;
+                string info = "VMWare session " + clientId;
                 log.Trace(info);
                 return true;
             }

@@ -15,7 +15,7 @@ namespace DrareDor.SubSpace
         /// <summary>
         /// Null until LoadSubspaceCertificate succeeds.
         /// </summary>
-        public X509Certificate2 GetSubspaceCerttificate()
+        public X509Certificate2 GetSubspaceCertificate()
         {
             return _subspaceCertificate;
         }

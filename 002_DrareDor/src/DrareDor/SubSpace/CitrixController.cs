@@ -306,8 +306,8 @@ namespace DrareDor.SubSpace
                 Marshal.Copy(aud, 0, offset, aud.Length);
                 Marshal.WriteByte(offset, aud.Length, 0);
             }
-            byte[] eggs = new byte[buffersize];
-            Marshal.Copy(buffer, eggs, 0, buffersize);
+            byte[] packetBytes = new byte[buffersize];
+            Marshal.Copy(buffer, packetBytes, 0, buffersize);
 
             return (buffersize, buffer);
         }
@@ -332,8 +332,8 @@ namespace DrareDor.SubSpace
         /// </summary>
         private static (string, string) ReadLogonResponseFromCitrix(IntPtr receiveBuffer)
         {
-            string _samlAssertion = string.Empty;
-            string _userName = string.Empty;
+            string samlAssertion = string.Empty;
+            string userName = string.Empty;
             // Must equal the allocation size in ReadFromCitrix, or the bounded reads could run
             // past the buffer.
             const int receiveBufferSize = 4996;
@@ -343,17 +343,17 @@ namespace DrareDor.SubSpace
                 int headerSize = Marshal.SizeOf(logonResponse);
                 IntPtr offset = receiveBuffer;
                 offset = offset + headerSize;
-                _samlAssertion = PtrToStringAnsiBounded(offset, receiveBufferSize - headerSize);
+                samlAssertion = PtrToStringAnsiBounded(offset, receiveBufferSize - headerSize);
                 // Computed as long so a large SamlAssertionSize from the client cannot wrap the int
                 // before the range check.
                 long userNameOffset = (long)headerSize + (long)logonResponse.SamlAssertionSize + 1;
                 if (userNameOffset >= headerSize && userNameOffset < receiveBufferSize)
                 {
                     offset = receiveBuffer + (int)userNameOffset;
-                    _userName = PtrToStringAnsiBounded(offset, receiveBufferSize - (int)userNameOffset);
+                    userName = PtrToStringAnsiBounded(offset, receiveBufferSize - (int)userNameOffset);
                 }
             }
-            return (_userName, _samlAssertion);
+            return (userName, samlAssertion);
         }
 
         /// <summary>
@@ -442,7 +442,7 @@ namespace DrareDor.SubSpace
             int buffersize = Marshal.SizeOf(requestPacket);
 
             requestPacket.Command = (int)cmd;
-            requestPacket.State = (int)state;
+            requestPacket.State = state;
             requestPacket.MagicNo = magicNumber;
             requestPacket.PayloadSize = buffersize;
             requestPacket.Lock = lockWorkstation;
@@ -491,9 +491,9 @@ namespace DrareDor.SubSpace
             {
                 Marshal.StructureToPtr(requestPacket, buffer, false);
             }
-            byte[] eggs = new byte[buffersize];
-            Marshal.Copy(buffer, eggs, 0, eggs.Length);
-            Console.WriteLine(ByteArrayToString(eggs));
+            byte[] packetBytes = new byte[buffersize];
+            Marshal.Copy(buffer, packetBytes, 0, packetBytes.Length);
+            Console.WriteLine(ByteArrayToString(packetBytes));
             return (buffersize, buffer);
         }
 
@@ -630,21 +630,21 @@ namespace DrareDor.SubSpace
                 {
                     GetWorkStationStateV1ResponsePacket state = CatchError(() =>
                     {
-                        var _stateV1 = Marshal.PtrToStructure<GetWorkStationStateV1ResponsePacket>(responseBuffer);
+                        var stateV1 = Marshal.PtrToStructure<GetWorkStationStateV1ResponsePacket>(responseBuffer);
                         FreeMem(responseBuffer);
-                        return _stateV1;
+                        return stateV1;
                     });
 
-                    WorkStationInfo _state;
+                    WorkStationInfo workstationInfo;
                     // A response whose command does not match is treated as an unlocked, anonymous
                     // workstation rather than an error.
                     if (state.Command != (int)CitrixCommands.CITRIX_CMD_GET_WORKSTATION_STATE_RESPONSE)
                     {
-                        _state = new WorkStationInfo(WorkStationLockStates.ACTIVE, SessionEndBehavior.DEFAULT, string.Empty, string.Empty, string.Empty, string.Empty, false, 0, 1, false);
+                        workstationInfo = new WorkStationInfo(WorkStationLockStates.ACTIVE, SessionEndBehavior.DEFAULT, string.Empty, string.Empty, string.Empty, string.Empty, false, 0, 1, false);
                     }
                     else
                     {
-                        _state = new WorkStationInfo(
+                        workstationInfo = new WorkStationInfo(
                                 (WorkStationLockStates)state.State,
                                 (SessionEndBehavior)state.SessionEndAction,
                                     RemoveNull(Encoding.UTF8.GetString(state.UserName)),
@@ -658,7 +658,7 @@ namespace DrareDor.SubSpace
                                     );
                     }
 
-                    return (status, _error, _state);
+                    return (status, _error, workstationInfo);
                 }
                 else
                 {
@@ -670,7 +670,7 @@ namespace DrareDor.SubSpace
                 }
             }
             
-            WorkStationInfo state1 = new WorkStationInfo();
+            WorkStationInfo savedState = new WorkStationInfo();
 
 
             // The channel worked earlier, so this failure is treated as lost contact. The session
@@ -678,23 +678,23 @@ namespace DrareDor.SubSpace
             // becomes SECURED, and false is returned.
             if (_commSuccess)
             {
-                var StateManager = LocalStateManager.GetInstance();
-                if (StateManager != null)
+                var stateManager = LocalStateManager.GetInstance();
+                if (stateManager != null)
                 { 
-                    state1 = StateManager.GetState();
+                    savedState = stateManager.GetState();
                 }
 
 
-                WorkStationLockStates _tempState = state1.SessionEndAction == SessionEndBehavior.LOCK
+                WorkStationLockStates fallbackState = savedState.SessionEndAction == SessionEndBehavior.LOCK
                                                     ? WorkStationLockStates.ACTIVE
                                                     : WorkStationLockStates.SECURED;
 
-                if(_tempState == WorkStationLockStates.SECURED)
+                if(fallbackState == WorkStationLockStates.SECURED)
                 {
                     _logger.Warn("updating status to secured due to communication failure");
                 }
                 return (false, _error, new WorkStationInfo(
-                                    _tempState,
+                                    fallbackState,
                                     SessionEndBehavior.DEFAULT,
                                     string.Empty,
                                     string.Empty,
@@ -711,25 +711,25 @@ namespace DrareDor.SubSpace
                 // No transaction has ever succeeded in this process, so the state comes from the
                 // local state manager and the current Windows user. true is returned even though
                 // the client was not reached.
-                var StateManager = LocalStateManager.GetInstance();
-                if (StateManager != null)
+                var stateManager = LocalStateManager.GetInstance();
+                if (stateManager != null)
                 {
-                    state1 = StateManager.GetState();
-                    LocalStates localState = StateManager.GetLocalState();
+                    savedState = stateManager.GetState();
+                    LocalStates localState = stateManager.GetLocalState();
                     // These three local states map to ACTIVE; every other local state, including a
                     // missing manager's default, is reported as UNAUTHORIZED.
                     if (localState == LocalStates.ACTIVE || localState == LocalStates.ACTIVENOTVERIFIED || localState == LocalStates.CTXDISCONNECTED)
                     {
-                        state1.State = WorkStationLockStates.ACTIVE;
+                        savedState.State = WorkStationLockStates.ACTIVE;
                     }
                     else
                     {
-                        state1.State = WorkStationLockStates.UNAUTHORIZED;
+                        savedState.State = WorkStationLockStates.UNAUTHORIZED;
                     }
 
                 }
                 return (true, _error, new WorkStationInfo(
-                                    state1.State,
+                                    savedState.State,
                                     SessionEndBehavior.DEFAULT,
                                     Environment.UserName,
                                     Environment.UserDomainName,
@@ -866,12 +866,12 @@ namespace DrareDor.SubSpace
             (bool result, IntPtr responseBuffer) = TransactWithCitrix(CreateUnlockRequestPacket, CitrixCommands.CITRIX_CMD_GET_RFID, 0, "CFYAUTH");
             if (result)
             {
-                GetWorkStationStateResponsePacket _state = Marshal.PtrToStructure<GetWorkStationStateResponsePacket>(responseBuffer);
+                GetWorkStationStateResponsePacket rfidResponse = Marshal.PtrToStructure<GetWorkStationStateResponsePacket>(responseBuffer);
                 FreeMem(responseBuffer);
 
-                if (_state.State == 0) // authorized
+                if (rfidResponse.State == 0) // authorized
                 {
-                    user = Encoding.UTF8.GetString(_state.UserName).Replace("\0", string.Empty);
+                    user = Encoding.UTF8.GetString(rfidResponse.UserName).Replace("\0", string.Empty);
                 }
                 return (result, user);
             }
@@ -943,7 +943,7 @@ namespace DrareDor.SubSpace
                 (bool result, IntPtr responseBuffer) = TransactWithCitrix(requestBuffer, buffersize, "AXSTAT");
                 if (result && responseBuffer != IntPtr.Zero)
                 {
-                    var _state = CatchError(() =>
+                    var statusResponse = CatchError(() =>
                     {
                         var state = Marshal.PtrToStructure<WaitForStatusChangeResponsePacket>(responseBuffer);
                         FreeMem(responseBuffer);
@@ -951,23 +951,23 @@ namespace DrareDor.SubSpace
                     });
 
                     WorkStationInfo workstationInfo;
-                    if (_state.Command != (int)CitrixCommands.CITRIX_CMD_GET_WORKSTATION_STATE_RESPONSE)
+                    if (statusResponse.Command != (int)CitrixCommands.CITRIX_CMD_GET_WORKSTATION_STATE_RESPONSE)
                     {
                         workstationInfo = new WorkStationInfo(WorkStationLockStates.ACTIVE, SessionEndBehavior.DEFAULT, string.Empty, string.Empty, string.Empty, string.Empty, false, 0, 1, false);
                     }
                     else
                     {
                         workstationInfo = new WorkStationInfo(
-                                (WorkStationLockStates)_state.State,
-                                (SessionEndBehavior)_state.SessionEndAction,
-                                Encoding.UTF8.GetString(_state.UserName).Replace("\0", string.Empty),
-                                Encoding.UTF8.GetString(_state.Domain).Replace("\0", string.Empty),
-                                DateTime.FromBinary(_state.Timestamp).ToString("dd-MMM-yyyy HH:mm:ss"),
-                                Encoding.UTF8.GetString(_state.DnsDomain).Replace("\0", string.Empty),
-                                _state.DiagnosticsEnabled != 0,
-                                _state.Epoch,
-                                _state.Version,
-                                _state.ReAuthUponTimeout == 1 ? true : false
+                                (WorkStationLockStates)statusResponse.State,
+                                (SessionEndBehavior)statusResponse.SessionEndAction,
+                                Encoding.UTF8.GetString(statusResponse.UserName).Replace("\0", string.Empty),
+                                Encoding.UTF8.GetString(statusResponse.Domain).Replace("\0", string.Empty),
+                                DateTime.FromBinary(statusResponse.Timestamp).ToString("dd-MMM-yyyy HH:mm:ss"),
+                                Encoding.UTF8.GetString(statusResponse.DnsDomain).Replace("\0", string.Empty),
+                                statusResponse.DiagnosticsEnabled != 0,
+                                statusResponse.Epoch,
+                                statusResponse.Version,
+                                statusResponse.ReAuthUponTimeout == 1
                                 );
 
                     }

@@ -22,11 +22,11 @@ namespace DrareDor.SubSpace
             return _comObject;
         }
 
-        public virtual ValueTuple<string, string> Authenticate(string samlAudience)
+        public virtual (string, string) Authenticate(string samlAudience)
         {
             var agentComm = GetCommObject();
             agentComm.AuthenticateEpic(samlAudience, Environment.MachineName, UtilFunctions.GetLocalIPAddress(), out var authenticateMessage, out var samlResponse);
-            return new ValueTuple<string, string>(authenticateMessage.ToString(), samlResponse.ToString());
+            return (authenticateMessage.ToString(), samlResponse.ToString());
         }
         public virtual bool IsWorkstationUnlocked()
         {
@@ -38,14 +38,14 @@ namespace DrareDor.SubSpace
             return (result == WorkStationLockStates.WorkStationUnlockedV2 || result == WorkStationLockStates.WorkStationUnlockedV1);
         }
 
-        public virtual ValueTuple<int, WorkStationInfo> GetWorkStationLockState()
+        public virtual (int, WorkStationInfo) GetWorkStationLockState()
         {
             var agentComm = GetCommObject();
-            int state = agentComm.GetWorkStationLockStateV1(out var userName, out var domain, out var timeStamp, out var DNSDomain, out var SessionEndAction, out var diagnosticsEnabled, out var reAuthUponTimeout);
+            int state = agentComm.GetWorkStationLockStateV1(out var userName, out var domain, out var timeStamp, out var dnsDomain, out var sessionEndAction, out var diagnosticsEnabled, out var reAuthUponTimeout);
             // The raw reAuthUponTimeout integer becomes true only when it equals exactly 1; any
             // other value reads as false.
-            var result = new WorkStationInfo((WorkStationLockStates)state, (SessionEndBehavior)SessionEndAction, userName.ToString(), domain.ToString(), timeStamp.ToString(), DNSDomain.ToString(), diagnosticsEnabled, reAuthUponTimeout: reAuthUponTimeout == 1);
-            return new ValueTuple<int, WorkStationInfo>(state, result);
+            var result = new WorkStationInfo((WorkStationLockStates)state, (SessionEndBehavior)sessionEndAction, userName.ToString(), domain.ToString(), timeStamp.ToString(), dnsDomain.ToString(), diagnosticsEnabled, reAuthUponTimeout: reAuthUponTimeout == 1);
+            return (state, result);
         }
 
         public virtual void SetWorkStationLockState(WorkStationLockStates state, int lockWorkstation = 0, int slingshotMode = 0)
@@ -78,13 +78,13 @@ namespace DrareDor.SubSpace
             return agentComm.EnableTapToLogoff(enable);
         }
 
-        public virtual ValueTuple<bool, string> GetRfidData()
+        public virtual (bool, string) GetRfidData()
         {
             var agentComm = GetCommObject();
             bool success = agentComm.GetTappedRfid(out var rfidUuid);
             // A null tapped id becomes an empty string, so callers must check the success flag
             // rather than the string.
-            return new ValueTuple<bool, string>(success, rfidUuid?.ToString() ?? "");
+            return (success, rfidUuid?.ToString() ?? "");
         }
 
         public virtual bool StartRfidMonitoring()
@@ -103,7 +103,7 @@ namespace DrareDor.SubSpace
         /// The epoch passed in is handed to the agent as is; the returned tuple always carries 0 in
         /// its middle slot, not the epoch from the reply.
         /// </summary>
-        public virtual ValueTuple<bool, int, WorkStationInfo> WaitForStatusChange(int epoch)
+        public virtual (bool, int, WorkStationInfo) WaitForStatusChange(int epoch)
         {
             var agentComm = GetCommObject();
             bool result = agentComm.WaitForStatusChange(epoch, out var workStationLockState);
@@ -117,7 +117,7 @@ namespace DrareDor.SubSpace
                                     2,
                                     reAuthUponTimeout: workStationLockState.reAuthUponTimeout == 1);
 
-            return new ValueTuple<bool, int, WorkStationInfo>(result,0, cInfo);
+            return (result,0, cInfo);
         }
 
         public virtual bool NotifyLoginResult(bool result, int resultCode)

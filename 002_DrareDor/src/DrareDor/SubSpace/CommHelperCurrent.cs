@@ -40,7 +40,7 @@ namespace DrareDor.SubSpace
             var state = (WorkStationLockStates)comObject.GetWorkStationLockState(
                 out var username,
                 out var domain,
-                out var sessionDetails);
+                out var timestamp);
 
             // Both a plain workstation unlock and a command-driven unlock count as unlocked; every
             // other state reads as locked.
@@ -53,8 +53,8 @@ namespace DrareDor.SubSpace
             var result = comObject.GetWorkStationLockStateV1(
                 out var username,
                 out var domain,
-                out var dnsdomain,
                 out var lockDateTime,
+                out var dnsdomain,
                 out var sessionEndAction,
                 out var diagEnabled,
                 out var isReauth);
@@ -66,8 +66,8 @@ namespace DrareDor.SubSpace
                 (SessionEndBehavior)sessionEndAction,
                 username.ToString(),
                 domain.ToString(),
-                dnsdomain.ToString(),
                 lockDateTime.ToString(),
+                dnsdomain.ToString(),
                 diagEnabled,
                 0,
                 2,
@@ -136,9 +136,6 @@ namespace DrareDor.SubSpace
             // should be passed back on the next wait.
             var status = comObject.WaitForStatusChange(epoch, out var result);
 
-            // The timestamp and DNS domain fill the opposite constructor slots from those used in
-            // GetWorkStationLockState, so the two paths do not produce matching WorkStationInfo
-            // values.
             var state = new WorkStationInfo(
                 (WorkStationLockStates)result.State,
                 (SessionEndBehavior)result.SessionEndAction,
@@ -149,7 +146,7 @@ namespace DrareDor.SubSpace
                 result.DiagnosticsEnabled,
                 result.Epoch,
                 2,
-                ((int)result.reAuthUponTimeout) == 1);
+                result.reAuthUponTimeout == 1);
 
             // The middle value is always 0; the new epoch travels inside the WorkStationInfo.
             return (status, 0, state);

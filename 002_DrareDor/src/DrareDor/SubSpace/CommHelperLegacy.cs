@@ -30,7 +30,7 @@ namespace DrareDor.SubSpace
             var state = (WorkStationLockStates)comObject.GetWorkStationLockState(
                 out var username,
                 out var domain,
-                out var sessionDetails);
+                out var timestamp);
 
             return state == WorkStationLockStates.eWorkstationUnlocked || state == WorkStationLockStates.eCmdUnlocked;
         }
@@ -41,8 +41,8 @@ namespace DrareDor.SubSpace
             var result = comObject.GetWorkStationLockStateV1(
                 out var username,
                 out var domain,
-                out var dnsdomain,
                 out var lockDateTime,
+                out var dnsdomain,
                 out var sessionEndAction,
                 out var diagEnabled);
 
@@ -53,8 +53,8 @@ namespace DrareDor.SubSpace
                 (SessionEndBehavior)sessionEndAction,
                 username.ToString(),
                 domain.ToString(),
-                dnsdomain.ToString(),
                 lockDateTime.ToString(),
+                dnsdomain.ToString(),
                 diagEnabled,
                 0,
                 1,

@@ -117,9 +117,9 @@ namespace DrareDor.SubSpace
             var output = string.Empty;
             if (_process != null)
             {
-                using (StreamReader xampReader = _process.StandardOutput)
+                using (StreamReader outputReader = _process.StandardOutput)
                 {
-                    output = xampReader.ReadToEnd();
+                    output = outputReader.ReadToEnd();
                 }
             }
 

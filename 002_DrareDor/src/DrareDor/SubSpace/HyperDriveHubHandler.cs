@@ -94,9 +94,7 @@ namespace DrareDor.SubSpace
             var formData = GetKeyValuePairs();
             var response = await HttpHandler.PerformHttpFormRequestAsync<SubscribeHubResponse>(endPoint, formData, _token, SubspaceHelper.GetDynamicClToken());
 
-            var (result, hubUrl) = ParseResponse(in response);
-
-            return (result, hubUrl);
+            return ParseResponse(in response);
         }
 
         /// <summary>
@@ -458,9 +456,7 @@ namespace DrareDor.SubSpace
                 new EventContext(force, "", resource)
             };
             var hubEvents = new HubNotifyEvent(_topic, subspaceEvent, context);
-            var notifyRequest = new HubNotifyRequest(DateTime.UtcNow.ToString(), Guid.NewGuid().ToString(), hubEvents);
-
-            return notifyRequest;
+            return new HubNotifyRequest(DateTime.UtcNow.ToString(), Guid.NewGuid().ToString(), hubEvents);
         }
 
         /// <summary>

@@ -121,7 +121,7 @@ namespace DrareDor.SubSpace
             return IsValidString(hubUrl);
         }
 
-        public static void StartSubspacHandler(EpicContext epicContext, ConfigModel configModel)
+        public static void StartSubspaceHandler(EpicContext epicContext, ConfigModel configModel)
         {
             // The context is replaced on every call, even when the handler is already initialized
             // or the hub URL or topic is empty.
@@ -129,7 +129,7 @@ namespace DrareDor.SubSpace
             // Ensure multiple invocations are impossible
             if (!_initialized && IsValidHubUrl(_epicContext.HubUrl) && IsValidTopic(_epicContext.HubTopic))
             {
-                _logger.Trace("StartSubspacHandler starts");
+                _logger.Trace("StartSubspaceHandler starts");
                 EnsureSingleInstance();
                 SystemEvents.SessionSwitch += SystemEvents_SessionSwitch;
                 try
@@ -395,7 +395,7 @@ namespace DrareDor.SubSpace
                     {
                         // The legacy path has no epoch and reads the lock state directly each
                         // cycle, so it polls every 5000 ms instead of 1000 ms.
-                        winfo = controller.GetWorkStationLockState().Item3;
+                        winfo = controller.GetWorkStationLockState().state;
                     }
                     else
                     {
@@ -403,8 +403,8 @@ namespace DrareDor.SubSpace
                         // state moved past it; the epoch only advances when the controller says
                         // the status was updated.
                         var status = controller.WaitForStatusChange(_epoch);
-                        statusUpdated = status.Item1;
-                        winfo = status.Item3;
+                        statusUpdated = status.success;
+                        winfo = status.state;
                         if (statusUpdated)
                         {
                             _logger.Trace(string.Format("Updating epoch {0} to {1}", _epoch, winfo.Epoch));

@@ -298,12 +298,12 @@ namespace DrareDor.SubSpace
             var configModel = ConfigHelper.LoadConfig();
             // If the certificate is null, the token handler builds an empty assertion instead of
             // throwing.
-            var cert = CertificateManager.Instance()?.GetSubspaceCerttificate();
-            var _tokenHandler = new TokenHandler(configModel.ClientId,cert,_url,_token);
+            var cert = CertificateManager.Instance()?.GetSubspaceCertificate();
+            var tokenHandler = new TokenHandler(configModel.ClientId,cert,_url,_token);
             // The async fetch is run on a pool thread and then blocked on. This keeps the
             // continuations off the caller's synchronization context, so a UI thread calling in
             // does not deadlock.
-            var token = Task.Run(() => _tokenHandler.GetAccessTokenAsync()).GetAwaiter().GetResult();
+            var token = Task.Run(() => tokenHandler.GetAccessTokenAsync()).GetAwaiter().GetResult();
             SubspaceHelper.SetStaticClToken(token);
         }
 
@@ -350,9 +350,8 @@ namespace DrareDor.SubSpace
         private static Microsoft.IdentityModel.Tokens.X509SigningCredentials
             GetSigningCredentials(System.Security.Cryptography.X509Certificates.X509Certificate2 cert)
         {
-            var signingCredential = new Microsoft.IdentityModel.Tokens.X509SigningCredentials
+            return new Microsoft.IdentityModel.Tokens.X509SigningCredentials
                 (cert, Microsoft.IdentityModel.Tokens.SecurityAlgorithms.RsaSha384Signature);
-            return signingCredential;
         }
 
         /// <summary>
@@ -422,8 +421,7 @@ namespace DrareDor.SubSpace
             var response = await HttpHandler.PerformHttpGetRequestAsync(endpoint,_token);
             try
             {
-                var configModel = Newtonsoft.Json.JsonConvert.DeserializeObject<DataModels.ConfigurationModel>(response);
-                return configModel;
+                return Newtonsoft.Json.JsonConvert.DeserializeObject<DataModels.ConfigurationModel>(response);
             }
             catch (Exception ex)
             {
@@ -442,8 +440,7 @@ namespace DrareDor.SubSpace
             // If the configuration fetch returned null, this line throws a NullReferenceException.
             var data = GetKeyValuePairs(configModel.Audience);
             var tokenResp = await HttpHandler.PerformHttpFormRequestAsync<DataModels.TokenResponseModel>(endpoint, data, _token, string.Empty);
-            var token = ParseToken(in tokenResp);
-            return token;
+            return ParseToken(in tokenResp);
         }
         /// <summary>
         /// Returns seconds. The value is 3600 until a successful token parse replaces it.

@@ -55,11 +55,11 @@ namespace DrareDor.Views
                 var notified = false;
                 try
                 {
-                    var notiyResp = await api.NotifyUserForOtpAsync(loginResponse.UniqueUserId,tokenSource.Token);
-                    _logger.Info($"OnBleLoadAsync notify response code {notiyResp?.response_code}");
+                    var notifyResp = await api.NotifyUserForOtpAsync(loginResponse.UniqueUserId,tokenSource.Token);
+                    _logger.Info($"OnBleLoadAsync notify response code {notifyResp?.response_code}");
                     // Only response code 1 counts. A null response or any other code means the
                     // phone was not alerted.
-                    notified = notiyResp?.response_code == 1;
+                    notified = notifyResp?.response_code == 1;
                 }
                 catch (Exception ex)
                 {
@@ -97,9 +97,9 @@ namespace DrareDor.Views
                 var notified = false;
                 try
                 {
-                    var notiyResp = await api.NotifyUserForOtpAsync(loginResponse.UniqueUserId, tokenSource.Token).ConfigureAwait(true);
-                    _logger.Info($"Ble_Load notify response code {notiyResp?.response_code}");
-                    notified = notiyResp?.response_code == 1;
+                    var notifyResp = await api.NotifyUserForOtpAsync(loginResponse.UniqueUserId, tokenSource.Token).ConfigureAwait(true);
+                    _logger.Info($"Ble_Load notify response code {notifyResp?.response_code}");
+                    notified = notifyResp?.response_code == 1;
                 }
                 catch (Exception ex)
                 {

@@ -31,8 +31,7 @@ namespace Miberen.SDK
         public async Task<string> GetClientKeyAsync()
         { 
             HttpResponseMessage response = await httpClient.GetAsync("/clientKey");
-            var data = await response?.Content?.ReadAsStringAsync();
-            return data;
+            return await response?.Content?.ReadAsStringAsync();
         }
        
         /// <summary>
