@@ -94,8 +94,7 @@ namespace DrareDor.Config
             {
                 // Settings from the last run are loaded first so that fields no flag sets, such as
                 // the certificate and dynamic client id, survive the overwrite.
-                var configModel = ConfigHelper.LoadConfig();
-                return configModel;
+                return ConfigHelper.LoadConfig();
             }
             catch (Exception e)
             {
@@ -134,8 +133,7 @@ namespace DrareDor.Config
                     Initialize(configModel.AppCertificate);
                     if (string.IsNullOrEmpty(configModel.DynamicClientId))
                     {
-                        var data = InstallHelper.GetDynamicClientId(configModel, true);
-                        configModel.DynamicClientId = data;
+                        configModel.DynamicClientId = InstallHelper.GetDynamicClientId(configModel, true);
                     }
                     // Settings are saved even if registration returned an empty id, so a later run
                     // registers again.

@@ -9,7 +9,7 @@ namespace DrareDor.Config
     {
         #region Public Methods
 
-        public X509Certificate2? GetSubspaceCerttificate()
+        public X509Certificate2? GetSubspaceCertificate()
         {
             return _subspaceCertificate;
         }

@@ -112,8 +112,7 @@ namespace DrareDor.Config
 
             // The stored DynamicClientId is copied above, then replaced by the value returned
             // here.
-            var dynamicClientId = InstallHelper.GetDynamicClientId(config, newCertificateGenerated);
-            config.DynamicClientId = dynamicClientId;
+            config.DynamicClientId = InstallHelper.GetDynamicClientId(config, newCertificateGenerated);
 
             // The certificate and client registration have already run, so failing here only skips
             // saving.

@@ -26,7 +26,7 @@ namespace DrareDor.Config
         private void GetToken()
         {
             // Needs App.Initialize to have run first; without it the certificate is null.
-            var cert = App.GetCertificateManager()?.GetSubspaceCerttificate();
+            var cert = App.GetCertificateManager()?.GetSubspaceCertificate();
             var tokenHandler = new TokenHandler(_configModel.ClientId!, cert!, _url, _token);
             // The async token request is waited on from a pool thread, and an empty result leaves
             // any earlier stored token in place.

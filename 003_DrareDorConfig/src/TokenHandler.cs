@@ -35,7 +35,7 @@ namespace DrareDor.Config
         private static X509SigningCredentials GetSigningCredentials(X509Certificate2 cert)
         {
             // The assertion is signed with RSA-SHA384 using the certificate's private key.
-            return new X509SigningCredentials(cert, "http://www.w3.org/2001/04/xmldsig-more#rsa-sha384");
+            return new X509SigningCredentials(cert, SecurityAlgorithms.RsaSha384Signature);
         }
 
         /// <summary>
@@ -48,7 +48,7 @@ namespace DrareDor.Config
             var tokenHandler = new JwtSecurityTokenHandler();
             if (_certificate != null)
             {
-                var securityKey = GetSigningCredentials(_certificate);
+                var signingCredentials = GetSigningCredentials(_certificate);
 
                 var tokenDescriptor = new SecurityTokenDescriptor
                 {
@@ -59,14 +59,14 @@ namespace DrareDor.Config
                     Expires = DateTime.UtcNow.AddMinutes(4.0),
                     Issuer = _clientId,
                     Audience = audience,
-                    SigningCredentials = securityKey,
+                    SigningCredentials = signingCredentials,
                     Claims = new Dictionary<string, object>
                     {
                         [JwtRegisteredClaimNames.Jti] = Guid.NewGuid().ToString()
                     }
                 };
-                var cd = tokenHandler.CreateToken(tokenDescriptor);
-                jwtToken = tokenHandler.WriteToken(cd);
+                var securityToken = tokenHandler.CreateToken(tokenDescriptor);
+                jwtToken = tokenHandler.WriteToken(securityToken);
             }
             return jwtToken;
         }
@@ -76,12 +76,11 @@ namespace DrareDor.Config
             var token = GenerateJwtToken(audience);
             // The form fields for the OAuth client-credentials grant with a JWT-bearer client
             // assertion.
-            var dict = new List<KeyValuePair<string, string>>(3) {
+            return new List<KeyValuePair<string, string>>(3) {
                 new KeyValuePair<string,string>("grant_type","client_credentials"),
                 new KeyValuePair<string,string>("client_assertion_type","urn:ietf:params:oauth:client-assertion-type:jwt-bearer"),
                 new KeyValuePair<string,string>("client_assertion",token)
             };
-            return dict;
         }
 
         private string ParseToken(in TokenResponseModel tokenResponse)
@@ -109,8 +108,7 @@ namespace DrareDor.Config
             try
             {
                 _logger.Trace($"Subspace config response:{content}");
-                var configurationModel = JsonConvert.DeserializeObject<ConfigurationModel>(content);
-                return configurationModel!;
+                return JsonConvert.DeserializeObject<ConfigurationModel>(content)!;
             }
             catch (Exception ex)
             {
@@ -128,8 +126,8 @@ namespace DrareDor.Config
                 var endpoint = _url + "/token";
 
                 var configurationModel = await GetSubspaceConfigurationAsync();
-                var dict = GetKeyValuePairs(configurationModel.Audience!);
-                var accessTokenresponse = await HttpHandler.PerformHttpFormRequestAsync<TokenResponseModel>(endpoint, dict, _token, string.Empty);
+                var formData = GetKeyValuePairs(configurationModel.Audience!);
+                var accessTokenresponse = await HttpHandler.PerformHttpFormRequestAsync<TokenResponseModel>(endpoint, formData, _token, string.Empty);
                 return ParseToken(in accessTokenresponse);
             }
             catch (Exception ex)
