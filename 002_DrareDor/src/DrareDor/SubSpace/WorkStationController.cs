@@ -375,8 +375,8 @@ namespace DrareDor.SubSpace
                     SigningCredentials = signingCredential,
                     Claims = new Dictionary<string, object> { { "jti", Guid.NewGuid().ToString() } },
                 };
-                var addtoken = tokenHandler.CreateToken(tokenDescriptor);
-                token = tokenHandler.WriteToken(addtoken);
+                var securityToken = tokenHandler.CreateToken(tokenDescriptor);
+                token = tokenHandler.WriteToken(securityToken);
             }
             return token;
         }
