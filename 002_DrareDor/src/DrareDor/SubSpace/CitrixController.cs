@@ -871,7 +871,7 @@ namespace DrareDor.SubSpace
 
                 if (rfidResponse.State == 0) // authorized
                 {
-                    user = Encoding.UTF8.GetString(rfidResponse.UserName).Replace("\0", string.Empty);
+                    user = RemoveNull(Encoding.UTF8.GetString(rfidResponse.UserName));
                 }
                 return (result, user);
             }
@@ -960,10 +960,10 @@ namespace DrareDor.SubSpace
                         workstationInfo = new WorkStationInfo(
                                 (WorkStationLockStates)statusResponse.State,
                                 (SessionEndBehavior)statusResponse.SessionEndAction,
-                                Encoding.UTF8.GetString(statusResponse.UserName).Replace("\0", string.Empty),
-                                Encoding.UTF8.GetString(statusResponse.Domain).Replace("\0", string.Empty),
+                                RemoveNull(Encoding.UTF8.GetString(statusResponse.UserName)),
+                                RemoveNull(Encoding.UTF8.GetString(statusResponse.Domain)),
                                 DateTime.FromBinary(statusResponse.Timestamp).ToString("dd-MMM-yyyy HH:mm:ss"),
-                                Encoding.UTF8.GetString(statusResponse.DnsDomain).Replace("\0", string.Empty),
+                                RemoveNull(Encoding.UTF8.GetString(statusResponse.DnsDomain)),
                                 statusResponse.DiagnosticsEnabled != 0,
                                 statusResponse.Epoch,
                                 statusResponse.Version,
