@@ -306,9 +306,6 @@ namespace DrareDor.SubSpace
                 Marshal.Copy(aud, 0, offset, aud.Length);
                 Marshal.WriteByte(offset, aud.Length, 0);
             }
-            byte[] packetBytes = new byte[buffersize];
-            Marshal.Copy(buffer, packetBytes, 0, buffersize);
-
             return (buffersize, buffer);
         }
 
